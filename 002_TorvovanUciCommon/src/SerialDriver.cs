@@ -1,0 +1,142 @@
+using System;
+using System.Threading;
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Ports;
+
+namespace Torvovan.Uci.Common
+{
+    public class SerialDriver : IDisposable, ICommunicationChannel
+    {
+        #region Variables Locales
+        string _portName;
+        SerialPort _port;
+        AutoResetEvent _event;
+        string _awaitedAnswer;
+        #endregion
+
+        public string PortName
+        {
+            get
+            {
+                return _portName;
+            }
+        }
+
+        public SerialDriver()
+        {
+            _event = new AutoResetEvent(false);
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private bool disposed;
+        private void Dispose(bool disposing)
+        {
+            if (!disposed)
+            {
+                if (disposing)
+                {
+                    if (_port != null)
+                        _port.Dispose();
+                    // The event is closed only on explicit dispose; the finalizer path touches no
+                    // managed objects.
+                    _event.Close();
+                }
+                disposed = true;
+            }
+        }
+
+        ~SerialDriver()
+        {
+            Dispose(false);
+        }
+
+        public void Connect(string portName, int speed)
+        {
+            // Reconnecting drops the previous port so only one is ever open.
+            if (_port != null)
+            {
+                _port.Dispose();
+                _port = null;
+            }
+
+            _portName = portName;
+            _port = new SerialPort(portName);
+            _port.BaudRate = speed;
+            _port.DataBits = 8;
+            _port.Parity = Parity.None;
+            _port.StopBits = StopBits.One;
+            _port.Handshake = Handshake.None;
+
+            _port.Open();
+
+            // The handler is attached only after Open, so nothing arrives before the port is fully
+            // set up.
+            _port.DataReceived += new SerialDataReceivedEventHandler(_port_DataReceived);
+        }
+
+        void _port_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            // ReadLine blocks on the event thread until a newline arrives; the board is expected
+            // to end every reply with one, as Send does.
+            string answer = _port.ReadLine();
+            Log.WriteLine("Serial RCV : " + answer);
+
+            try
+            {
+                // The lock pairs with the one in Send so the awaited prefix is set before the
+                // reply can be checked against it.
+                lock (this)
+                {
+                    if (_awaitedAnswer != null)
+                    {
+                        // Matching is by prefix, so the board may append data after the expected
+                        // answer. A reply that doesn't match leaves the wait pending until
+                        // timeout.
+                        if (answer.StartsWith(_awaitedAnswer))
+                        {
+                            _awaitedAnswer = null;
+                            _event.Set();
+                        }
+                    }
+                }
+
+                // Every line, including the one that released the waiter, is also passed to
+                // subscribers.
+                if (OnDataReceived != null)
+                    OnDataReceived(answer);
+            }
+            catch (Exception exception)
+            {
+                Log.WriteLine("Exception : " + exception.Message);
+                Log.WriteLine(exception.StackTrace);
+            }
+        }
+
+        public event DataReceivedCallback OnDataReceived;
+
+        public void Send(string message)
+        {
+            Log.WriteLine("Serial SND : " + message);
+            _port.Write(message + "\r\n");
+        }
+
+        /// <summary>
+        /// Returns false if no line starting with the answer arrives within the timeout. The
+        /// awaited answer is set before sending so a fast reply is not missed.
+        /// </summary>
+        public bool Send(string message, string answer, int timeoutMillisec)
+        {
+            lock (this)
+            {
+                _awaitedAnswer = answer;
+            }
+            Send(message);
+            return _event.WaitOne(timeoutMillisec, false);
+        }
+    }
+}
