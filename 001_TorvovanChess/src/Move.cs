@@ -589,6 +589,15 @@ namespace Torvovan.Chess
 			set{m_nNag = value;}
 		}
 
+		/// <summary>
+		/// Turns an annotation symbol ("!", "?", "!!", "??", "!?", "?!") into its NAG number as
+		/// text, the index in sNagLabels plus one; an unknown symbol gives "0".
+		/// </summary>
+		public static string TransformeNag(string sSymbole)
+		{
+			return (Array.IndexOf(sNagLabels , sSymbole) + 1).ToString();
+		}
+
 		#region Private Methods
 		protected Move GetDerniereAlternative()
 		{

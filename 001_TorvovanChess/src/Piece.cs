@@ -9,7 +9,9 @@ namespace Torvovan.Chess
 	public enum CouleurPiece
 	{
 		Blanc = 0x00 ,
-		Noir = 0x10
+		Noir = 0x10 ,
+		// Couleur du moteur tant qu'aucune position n'a été appliquée
+		Joueur = 0x20
 	}
 
 	public enum TypePiece

@@ -13,6 +13,7 @@ namespace Torvovan.Uci.Common
 
         private static string _applicationName;
         private static string _logFile;
+        private static readonly object _verrou = new object();
 
         public static string ApplicationName
         {
@@ -73,13 +74,17 @@ namespace Torvovan.Uci.Common
         public static void Write(string s)
         {
             OutputDebugString(s);
-            if (_logFile != null)
+            // The engine and serial threads both write: one writer at a time opens the file.
+            lock (_verrou)
             {
-                // The file is opened and closed on every write so each line is on disk even if the
-                // process dies.
-                using (StreamWriter w = File.AppendText(_logFile))
+                if (_logFile != null)
                 {
-                    w.Write(s);
+                    // The file is opened and closed on every write so each line is on disk even if
+                    // the process dies.
+                    using (StreamWriter w = File.AppendText(_logFile))
+                    {
+                        w.Write(s);
+                    }
                 }
             }
         }

@@ -72,18 +72,49 @@ namespace Torvovan.Uci.Common
             _port.StopBits = StopBits.One;
             _port.Handshake = Handshake.None;
 
+            // A finite wait lets the reading thread see that the port was closed.
+            _port.ReadTimeout = 500;
+
             _port.Open();
 
-            // The handler is attached only after Open, so nothing arrives before the port is fully
-            // set up.
-            _port.DataReceived += new SerialDataReceivedEventHandler(_port_DataReceived);
+            // The lines are read on a background thread started only after Open, so nothing
+            // arrives before the port is fully set up. It stands in for the DataReceived event,
+            // which Mono never raises.
+            Thread lecture = new Thread(new ParameterizedThreadStart(LitPort));
+            lecture.IsBackground = true;
+            lecture.Start(_port);
+        }
+
+        /// <summary>
+        /// Hands each line of the port to _port_DataReceived until the port is closed or disposed.
+        /// </summary>
+        void LitPort(object port)
+        {
+            SerialPort p = (SerialPort)port;
+            try
+            {
+                while (p.IsOpen && p == _port)
+                {
+                    try
+                    {
+                        _port_DataReceived(p, null);
+                    }
+                    catch (TimeoutException)
+                    {
+                    }
+                }
+            }
+            catch
+            {
+                // The port was closed or disposed while a line was awaited.
+            }
         }
 
         void _port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            // ReadLine blocks on the event thread until a newline arrives; the board is expected
+            // ReadLine blocks on the reading thread until a newline arrives; the board is expected
             // to end every reply with one, as Send does.
-            string answer = _port.ReadLine();
+            string answer = ((SerialPort)sender).ReadLine();
             Log.WriteLine("Serial RCV : " + answer);
 
             try
@@ -112,7 +143,7 @@ namespace Torvovan.Uci.Common
             }
             catch (Exception exception)
             {
-                Log.WriteLine("Exception : " + exception.Message);
+                Log.WriteLine("Exception : " + exception.ToString());
                 Log.WriteLine(exception.StackTrace);
             }
         }

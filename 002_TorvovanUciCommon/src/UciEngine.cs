@@ -297,7 +297,7 @@ namespace Torvovan.Uci.Common
                     int IL = move[1] - '1';
                     int AD = move[2] - 'a';
                     int AL = move[3] - '1';
-                    TypePiece p = move.Length == 4 ? TypePiece.Other : Piece.Parse(move[4]);
+                    TypePiece p = move.Length == 4 ? TypePiece.Vide : Piece.Parse(move[4]);
                     // Moves are played in order on _currentPos, so each one is checked against the
                     // position left by the previous one.
                     Position currentPos = _currentPos.Joue(Position.GetCase(ID, IL), Position.GetCase(AD, AL), null, p);
@@ -350,7 +350,7 @@ namespace Torvovan.Uci.Common
                 s.Append((char)('1' + startLine));
                 s.Append((char)('a' + destCol));
                 s.Append((char)('1' + destLine));
-                if (promotion != TypePiece.Other)
+                if (promotion != TypePiece.Vide)
                     s.Append(Piece.ToChar(promotion));
                 string move = s.ToString();
 

@@ -178,6 +178,19 @@ namespace Torvovan.Uci.Diamond
             }
         }
 
+        /// <summary>
+        /// The saved messages are closed here: a finalizer may run after the file's own stream.
+        /// </summary>
+        protected override void HandleQuit()
+        {
+            if (_outputFile != null)
+            {
+                _outputFile.Close();
+                _outputFile = null;
+            }
+            base.HandleQuit();
+        }
+
         protected override void HandleIsReady()
         {
             EnsureConnection();
@@ -236,7 +249,7 @@ namespace Torvovan.Uci.Diamond
                 p++;
                 int returnDestColumn = s[p++] - 'a';
                 int returnDestLine = s[p++] - '1';
-                TypePiece returnPromotion = TypePiece.Empty;
+                TypePiece returnPromotion = TypePiece.Vide;
                 // A '/' after the destination square brings a promotion piece letter; a line
                 // ending right after the destination throws and is only logged.
                 if (s[p++] == '/')
@@ -285,7 +298,7 @@ namespace Torvovan.Uci.Diamond
             buffer.Append((char)('1' + startLine));
             buffer.Append((char)('a' + destCol));
             buffer.Append((char)('1' + destLine));
-            if (promotion != TypePiece.Empty)
+            if (promotion != TypePiece.Vide)
             {
                 buffer.Append('/');
                 buffer.Append(char.ToUpper(Piece.ToChar(promotion)));
@@ -311,7 +324,7 @@ namespace Torvovan.Uci.Diamond
         {
             int returnPly = 0;
             int returnScore = 0;
-            ScoreType returnScoreType = ScoreType.Unknown;
+            ScoreType returnScoreType = ScoreType.None;
             int returnElapsedTime = 0;
             int returnNodeCount = 0;
             string returnPV = null;
@@ -325,13 +338,13 @@ namespace Torvovan.Uci.Diamond
                 if ('0' <= s[11] && s[11] <= '9')
                 {
                     returnScore = IntVal(s, 9, 7);
-                    returnScoreType = ScoreType.Normal;
+                    returnScoreType = ScoreType.CP;
                 }
                 else
                 {
                     if (string.Compare(s, 11, "Mate", 0, 4) == 0)
                     {
-                        returnScoreType = ScoreType.MateIn;
+                        returnScoreType = ScoreType.Mate;
                         returnScore = 1;
                         if (s[10] == '-')
                         {
@@ -342,7 +355,7 @@ namespace Torvovan.Uci.Diamond
                     {
                         if (string.Compare(s, 11, "m ", 0, 2) == 0)
                         {
-                            returnScoreType = ScoreType.MateIn;
+                            returnScoreType = ScoreType.Mate;
                             returnScore = IntVal(s, 15, 2);
                             if (s[10] == '-')
                             {
@@ -500,7 +513,7 @@ namespace Torvovan.Uci.Diamond
                     string outputFile = window.OutputFile;
                     if (!string.IsNullOrEmpty(outputFile))
                     {
-                        // Kept open for the life of the driver and closed only by the finalizer.
+                        // Kept open for the life of the driver and closed when the GUI quits.
                         _outputFile = File.CreateText(outputFile);
                     }
                 }

@@ -417,7 +417,7 @@ namespace Torvovan.Uci.Diamond
                     // With no resolver, external entities and DTDs referenced by the level file
                     // are not fetched.
                     _levels.XmlResolver = null;
-                    _levels.Load(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase), "Niveaux.Xml"));
+                    _levels.Load(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Niveaux.Xml"));
                 }
                 catch (Exception exc)
                 {

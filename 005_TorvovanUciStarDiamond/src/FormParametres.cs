@@ -122,7 +122,7 @@ namespace Torvovan.Uci.StarDiamond
                 {
                     _levels = new System.Xml.XmlDocument();
                     _levels.XmlResolver = null;
-                    _levels.Load(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase), "NiveauxSD.Xml"));
+                    _levels.Load(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "NiveauxSD.Xml"));
                 }
                 catch (Exception ex)
                 {

@@ -97,6 +97,12 @@ namespace Torvovan.Uci.StarDiamond
 
         protected override void HandleQuit()
         {
+            // The saved messages are closed here: a finalizer may run after the file's own stream.
+            if (_outputFile != null)
+            {
+                _outputFile.Close();
+                _outputFile = null;
+            }
         }
 
         protected void EnsureConnection()
@@ -290,7 +296,7 @@ namespace Torvovan.Uci.StarDiamond
                 if ((s[11] >= '0') && (s[11] <= '9'))
                 {
                     scoreVal = IntVal(s, 10, 6);
-                    scoreType = ScoreType.Eval;
+                    scoreType = ScoreType.CP;
                 }
                 else if (string.Compare(s, 11, "Mate", 0, 4) == 0)
                 {
@@ -420,7 +426,7 @@ namespace Torvovan.Uci.StarDiamond
 
                                 if ((!og.Vide) && (og.Couleur == c))
                                 {
-                                    if (blackMove && (og.Couleur == CouleurPiece.Noirs))
+                                    if (blackMove && (og.Couleur == CouleurPiece.Noir))
                                     {
                                         setupcmd.Append('b');
                                         blackMove = false;
@@ -451,10 +457,10 @@ namespace Torvovan.Uci.StarDiamond
                                 }
                             }
                         }
-                        c = CouleurPiece.Noirs;
+                        c = CouleurPiece.Noir;
                     }
                     // The final character gives the side to move: '+' for white, '-' for black.
-                    if (_currentPos.Trait == CouleurPiece.Blancs)
+                    if (_currentPos.Trait == CouleurPiece.Blanc)
                     {
                         setupcmd.Append('+');
                     }
