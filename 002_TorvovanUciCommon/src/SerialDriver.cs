@@ -143,7 +143,7 @@ namespace Torvovan.Uci.Common
             }
             catch (Exception exception)
             {
-                Log.WriteLine("Exception : " + exception.ToString());
+                Log.WriteLine("Exception : " + exception.Message);
                 Log.WriteLine(exception.StackTrace);
             }
         }
