@@ -205,14 +205,19 @@ namespace Torvovan.Chess
 											else
 											{
 												// Games lacking one of the required tags are never
-												// reported. Their tags carry over into the next
-												// game's info and offset.
+												// reported: at the first line that is no tag, their
+												// tags are dropped.
 												if (info.Complete)
 												{
 													info.Offset = offset;
 													offset = -1;
 													if (!proc(info , userData)) break;
 													info = new GameInfo();
+												}
+												else if (line.Length == 0 || line[0] != '[')
+												{
+													info = new GameInfo();
+													offset = -1;
 												}
 											}
 										}

@@ -86,13 +86,13 @@ namespace Torvovan.Chess
 					// Search backward from the last column that still fits for a blank; the text
 					// before it goes on this line and the blank is dropped at the next start.
 					int endBlank = 80 - _lineLength; 
-					int pos = RechercheEnArriere (values, endBlank, start);
+					int pos = RechercheEnArriere (values, start + endBlank, start);
 					if (pos >= 0)
 					{
-						_fs.Write (values, start, pos);
+						_fs.Write (values, start, pos - start);
 						WriteLine ();
-						start += pos;
-						length -= pos;
+						length -= pos - start;
+						start = pos;
 					}
 					else
 					{ // mot plus grand que la ligne ou les 80 premières positions
@@ -111,9 +111,9 @@ namespace Torvovan.Chess
 							}
 							else
 							{ // pas de tronçon de 80 > précédent, appliquer la recherche en arrière
-								_fs.Write (values, start, pos);
-								start += pos;
-								length -= pos;
+								_fs.Write (values, start, pos - start);
+								length -= pos - start;
+								start = pos;
 								WriteLine ();
 							}
 						}

@@ -530,7 +530,8 @@ namespace Torvovan.Chess
     {
       m_nCacheDepart = nDepart;
       m_nCacheArrivee = nArrivee;
-      if (!m_ech[nArrivee].Vide && (m_ech[nDepart].Couleur == m_ech[nArrivee].Couleur))
+      // An empty start square moves nothing and is refused like a capture of one's own piece.
+      if (m_ech[nDepart].Vide || (!m_ech[nArrivee].Vide && (m_ech[nDepart].Couleur == m_ech[nArrivee].Couleur)))
       {
         this.m_bCacheOK = false;
       }
@@ -878,7 +879,17 @@ namespace Torvovan.Chess
         if (sLabel[i] >= 'a' && sLabel[i] <= 'h')
         {
           if (sLabel[i + 1] >= '1' && sLabel[i + 1] <= '8')
+          {
             nArrivee = GetCase(sLabel[i] - 'a', sLabel[i + 1] - '1');
+            // A second square after this one ("Qa1b2", "Qa1xb2") makes it the start square.
+            int k = (sLabel.Length > i + 2 && sLabel[i + 2] == 'x') ? i + 3 : i + 2;
+            if (sLabel.Length > k + 1 && sLabel[k] >= 'a' && sLabel[k] <= 'h' && sLabel[k + 1] >= '1' && sLabel[k + 1] <= '8')
+            {
+              nPartCol = sLabel[i] - 'a';
+              nPartLig = sLabel[i + 1] - '1';
+              nArrivee = GetCase(sLabel[k] - 'a', sLabel[k + 1] - '1');
+            }
+          }
           else
           {
             nPartCol = sLabel[i] - 'a';
@@ -1328,9 +1339,9 @@ namespace Torvovan.Chess
             {
               if (lig == 1)
               {
-                // From its starting line a pawn may go one or two lines, but only the arrival
-                // square is tested here; for two lines the square passed over is not.
-                return (ligF == 3) || (ligF == 2);
+                // From its starting line a pawn may go one or two lines; for two lines the square
+                // passed over must be empty too.
+                return (ligF == 3 && m_ech[nDepart + 8].Vide) || (ligF == 2);
               }
               else
               {
@@ -1341,7 +1352,7 @@ namespace Torvovan.Chess
             {
               if (lig == 6)
               {
-                return (ligF == 4) || (ligF == 5);
+                return (ligF == 4 && m_ech[nDepart - 8].Vide) || (ligF == 5);
               }
               else
               {
@@ -1372,8 +1383,8 @@ namespace Torvovan.Chess
               ((coldif == 1) && (ligdif == 2));
         case TypePiece.Fou:
           // Equal column and line distances keep the steps of ±7 and ±9 on the diagonal. For
-          // example, c1 (2) to f4 (29) goes through 11 and 20.
-          if (coldif != ligdif) return false;
+          // example, c1 (2) to f4 (29) goes through 11 and 20. Staying on the square is no move.
+          if (coldif != ligdif || coldif == 0) return false;
           if (col < colF)
           {
             if (lig < ligF) nDelta = 9;
