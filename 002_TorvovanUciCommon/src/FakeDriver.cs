@@ -88,14 +88,17 @@ namespace Torvovan.Uci.Common
 
         /// <summary>
         /// The form runs its own message loop on a separate thread; all later access goes through
-        /// Invoke on that thread.
+        /// Invoke on that thread, so Launch returns once the window is loaded.
         /// </summary>
         public static FakeDriver Launch()
         {
             _driver = new FakeDriver();
+            ManualResetEvent loaded = new ManualResetEvent(false);
+            _driver.Load += delegate { loaded.Set(); };
             ThreadStart t = new ThreadStart(delegate() { _driver.ShowDialog(); });
             Thread thread = new Thread(t);
             thread.Start();
+            loaded.WaitOne();
             return _driver;
         }
 
