@@ -321,12 +321,13 @@ namespace Torvovan.Uci.Diamond
         }
 
         /// <summary>
-        /// Runs on the channel's thread, so the work is marshalled to the UI thread with Invoke
-        /// before any control is touched.
+        /// Runs on the channel's thread, so the work is marshalled to the UI thread with
+        /// BeginInvoke before any control is touched (Mono runs an Invoke made while the form
+        /// loads on the calling thread).
         /// </summary>
         public void _channel_OnDataReceived(string data)
         {
-            this.Invoke(new System.Threading.ThreadStart(delegate
+            this.BeginInvoke(new System.Threading.ThreadStart(delegate
             {
                 // Replies are only read after a refresh request, so unrelated traffic does not
                 // change the displayed level.

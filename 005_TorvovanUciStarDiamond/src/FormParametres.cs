@@ -43,9 +43,10 @@ namespace Torvovan.Uci.StarDiamond
 
         public void _channel_OnDataReceived(string data)
         {
-            // Callbacks arrive on the channel's thread; Invoke moves the work to the UI thread
-            // before any control is touched.
-            this.Invoke(new System.Threading.ThreadStart(delegate
+            // Callbacks arrive on the channel's thread; BeginInvoke moves the work to the UI thread
+            // before any control is touched (Mono runs an Invoke made while the form loads on the
+            // calling thread).
+            this.BeginInvoke(new System.Threading.ThreadStart(delegate
             {
                 if (_waitingForLevel)
                 {
