@@ -52,6 +52,17 @@ namespace Torvovan.Tests
             Thread moteur = new Thread(delegate() { sortie = Script.Run(engine, canal, lignes); });
             moteur.IsBackground = true;
             moteur.Start();
+            Form form = Dialog();
+            form.Invoke(new MethodInvoker(delegate { dialog(form); }));
+            Assert.True(moteur.Join(20000));
+            return sortie;
+        }
+
+        /// <summary>
+        /// Waits for the parameters dialog to be shown and to have its level answer.
+        /// </summary>
+        internal static Form Dialog()
+        {
             Form form = null;
             for (int i = 0; i < 300 && form == null; i++)
             {
@@ -62,9 +73,7 @@ namespace Torvovan.Tests
             }
             Assert.NotNull(form);
             Thread.Sleep(300);
-            form.Invoke(new MethodInvoker(delegate { dialog(form); }));
-            Assert.True(moteur.Join(20000));
-            return sortie;
+            return form;
         }
 
         internal static Control Find(Form form, string name)

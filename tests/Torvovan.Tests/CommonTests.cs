@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Torvovan.Uci.Common;
+using Torvovan.Uci.Diamond;
+using Xunit;
+
+namespace Torvovan.Tests
+{
+    /// <summary>
+    /// Lines handed over between threads: the GUI's commands to the engine, or what a program
+    /// writes.
+    /// </summary>
+    class Tuyau : TextWriter
+    {
+        readonly BlockingCollection<string> _lignes = new BlockingCollection<string>();
+        readonly StringBuilder _courante = new StringBuilder();
+
+        public override Encoding Encoding
+        {
+            get { return Encoding.UTF8; }
+        }
+
+        public override void Write(char c)
+        {
+            lock (_courante)
+            {
+                if (c == '\n')
+                {
+                    _lignes.Add(_courante.ToString().TrimEnd('\r'));
+                    _courante.Clear();
+                }
+                else
+                    _courante.Append(c);
+            }
+        }
+
+        public void Ajoute(string ligne)
+        {
+            _lignes.Add(ligne);
+        }
+
+        public string Lit()
+        {
+            return _lignes.Take();
+        }
+
+        /// <summary>
+        /// Waits for a line that starts with the text and returns it, or fails after 15 s.
+        /// </summary>
+        public string Attend(string debut)
+        {
+            string ligne;
+            while (_lignes.TryTake(out ligne, 15000))
+                if (ligne.StartsWith(debut))
+                    return ligne;
+            throw new TimeoutException("No line starting with " + debut);
+        }
+    }
+
+    class Entree : TextReader
+    {
+        public readonly Tuyau Commandes = new Tuyau();
+
+        public override string ReadLine()
+        {
+            return Commandes.Lit();
+        }
+    }
+
+    public class CommonTests
+    {
+        [Fact]
+        public void DiamondTalksToTheBoardOverTheSerialLine()
+        {
+            string root = Path.GetDirectoryName(typeof(CommonTests).Assembly.Location);
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string port = Path.Combine(Path.GetTempPath(), "torvovan-com-" + Guid.NewGuid().ToString("N"));
+            ProcessStartInfo info = new ProcessStartInfo("python3", "-u " + Path.Combine(root, "stubs/novag_board.py") + " --port " + port + " N3");
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            Tuyau board = new Tuyau();
+            TextReader entree = Console.In;
+            TextWriter sortie = Console.Out;
+            using (Process process = Process.Start(info))
+            {
+                try
+                {
+                    process.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) board.Ajoute(e.Data); };
+                    process.BeginOutputReadLine();
+                    board.Attend("Board on");
+
+                    Entree gui = new Entree();
+                    Tuyau engine = new Tuyau();
+                    Console.SetIn(gui);
+                    Console.SetOut(engine);
+                    Thread moteur = new Thread(new DiamondDriver().Run);
+                    moteur.IsBackground = true;
+                    moteur.Start();
+                    gui.Commandes.Ajoute("setoption name Serial Port value " + port);
+                    gui.Commandes.Ajoute("isready");
+                    engine.Attend("readyok");
+                    foreach (string ligne in new[] { "N", "X on", "H", "S 4" })
+                        board.Attend("<<< " + ligne);
+
+                    gui.Commandes.Ajoute("ucinewgame");
+                    gui.Commandes.Ajoute("position startpos moves e2e4");
+                    gui.Commandes.Ajoute("go");
+                    board.Attend("<<< L");
+                    Form form = DriverTests.Dialog();
+                    form.Invoke(new MethodInvoker(delegate { ((Button)DriverTests.Find(form, "btnOK")).PerformClick(); }));
+                    board.Attend("<<< M e2e4");
+                    process.StandardInput.WriteLine("m e7-e5");
+                    process.StandardInput.Flush();
+                    Assert.Equal("bestmove e7e5", engine.Attend("bestmove"));
+                    gui.Commandes.Ajoute("quit");
+                    Assert.True(moteur.Join(5000));
+                }
+                finally
+                {
+                    Console.SetIn(entree);
+                    Console.SetOut(sortie);
+                    process.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void InvalidPositionsAndMovesAreReportedAndSkipped()
+        {
+            Canal canal = new Canal();
+            List<string> sortie = Script.Run(new Diamond(canal, false), canal, "isready",
+                "position", "go", "position startpos moves e2e5", "go",
+                "position startpos moves e2e4", "go", "board m e2-e5\r", "board m e7-e5\r");
+            Assert.Equal(new[] { "readyok", "Invalid position : position", "Invalid move : e2e5", "bestmove e7e5" }, sortie.Skip(1));
+        }
+
+        [Fact]
+        public void LogFilesAreNumberedAndClearedFromTheGui()
+        {
+            Log.ApplicationName = "Torvovan.Tests";
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\" + "Torvovan.Tests";
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            try
+            {
+                Log.LogToFile = true;
+                Log.WriteLine("first");
+                Log.LogToFile = false;
+                Log.LogToFile = true;
+                Log.WriteLine("second");
+                string[] files = Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+                Assert.Equal(new[] { "Log001.txt", "Log002.txt" }, files);
+                string[] lines = File.ReadAllLines(Path.Combine(folder, "Log002.txt"));
+                Assert.Equal("Torvovan.Tests", lines[0]);
+                Assert.StartsWith("Version  : ", lines[1]);
+                Assert.StartsWith("Compiled : ", lines[2]);
+                Assert.Equal("second", lines[3]);
+
+                Canal canal = new Canal();
+                Script.Run(new Diamond(canal, false), canal, "setoption name Clear Logs", "quit");
+                Assert.Equal(new[] { "Log001.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName).ToArray());
+                Assert.Contains("<<< quit", File.ReadAllText(Path.Combine(folder, "Log001.txt")));
+            }
+            finally
+            {
+                Log.LogToFile = false;
+            }
+        }
+
+        [Fact]
+        public void FakeDriverShowsWhatIsSentAndRaisesTheTypedAnswer()
+        {
+            FakeDriver window = FakeDriver.Launch();
+            List<string> recues = new List<string>();
+            window.OnDataReceived += delegate(string data) { recues.Add(data); };
+            window.Send("N");
+            Assert.True(window.Send("M e2e4", "m ", 1000));
+            window.Invoke(new MethodInvoker(delegate
+            {
+                Assert.Equal(new object[] { "N", "M e2e4" }, ((ListBox)window.Controls.Find("lbxCommands", true)[0]).Items.Cast<object>());
+                window.Controls.Find("txtAnswer", true)[0].Text = "m e7-e5";
+                ((Button)window.Controls.Find("btnSend", true)[0]).PerformClick();
+            }));
+            Assert.Equal(new[] { "m e7-e5" }, recues);
+            FakeDriver.Stop();
+            for (int i = 0; i < 50 && window.Visible; i++)
+                Thread.Sleep(100);
+            Assert.False(window.Visible);
+        }
+    }
+}
