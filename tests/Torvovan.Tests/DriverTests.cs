@@ -101,6 +101,17 @@ namespace Torvovan.Tests
         }
 
         [Fact]
+        public void SapphireIIIsTheDiamondDriverUnderItsOwnName()
+        {
+            Canal canal = Board();
+            Diamond driver = new Diamond(canal, false);
+            driver.NovagName = "Sapphire II";
+            List<string> sortie = Script.Run(driver, canal, "uci");
+            Assert.Equal(new[] { "Novag Sapphire II by J.Smith (Sapphire II) and P.Martin (UCI Driver)",
+                "id name Novag Sapphire II", "id author J.Smith (Sapphire II) and P.Martin (UCI Driver)" }, sortie.Take(3));
+        }
+
+        [Fact]
         public void SeveralMovesAreReplayedInMonitorModeAndASetUpIsSentPieceByPiece()
         {
             Canal canal = Board();
