@@ -56,7 +56,7 @@ def main():
         os.write(master, (text + "\r\n").encode("ascii", "replace"))
         print(">>> " + text, flush=True)
 
-    pending = b""
+    pending, typed = b"", b""
     inputs = [master, sys.stdin]
     try:
         while True:
@@ -73,11 +73,14 @@ def main():
                     if reply is not None:
                         send(reply)
             if sys.stdin in ready:
-                typed = sys.stdin.readline()
-                if not typed:
+                data = os.read(sys.stdin.fileno(), 1024)
+                if not data:
                     inputs.remove(sys.stdin)
-                elif typed.strip():
-                    send(typed.rstrip("\r\n"))
+                    data = b"\n"
+                *lines, typed = re.split(rb"\r\n|\r|\n", typed + data)
+                for raw in lines:
+                    if raw.strip():
+                        send(raw.decode("ascii", "replace"))
     except KeyboardInterrupt:
         pass
     finally:
