@@ -69,7 +69,8 @@ namespace Torvovan.Chess
 		#region Sauvegarde
 		private void WriteHeader(MonWriter writer, string headerKey, string headerValue)
 		{
-			writer.WriteLine("[{0} \"{1}\"]" , headerKey , headerValue);
+			writer.WriteNoCut(string.Format("[{0} \"{1}\"]" , headerKey , headerValue));
+			writer.WriteLine();
 		}
 
 		public virtual void Save()
@@ -284,9 +285,9 @@ namespace Torvovan.Chess
             
 			if (_initialPosition.Commentaire != null) 
 			{
-				wri.Write(" { ");
+				wri.Write(" {");
 				wri.Write(_initialPosition.Commentaire);
-				wri.Write(" } ");
+				wri.Write("} ");
 			}
 
 			// Write PGN move list

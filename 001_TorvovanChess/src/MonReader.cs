@@ -63,7 +63,16 @@ namespace Torvovan.Chess
 					_fileIndex += _bufferSize;
 					_bufferSize = _fs.Read(_buffer, 0, _buffer.Length);
 					if (_bufferSize == 0)
-						return null; // eof
+					{
+						// At end of file the text read so far is the last line, and the next call
+						// finds the end again.
+						_bufferIndex = -1;
+						if (sb.Length == 0)
+							return null; // eof
+						pdebut = _nextStart;
+						_nextStart = -1;
+						return CheckString(sb.ToString());
+					}
 					_bufferIndex = 0;
 				}
 				// Bytes are widened one by one to char, so multi-byte encodings are not decoded.

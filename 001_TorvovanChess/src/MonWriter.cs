@@ -188,8 +188,12 @@ namespace Torvovan.Chess
 		/// Sortir sans chercher un saut de ligne (pour le header)
 		/// </summary>
 		public void WriteNoCut(string ligne)
-		{ // pas utilisé
-			throw new NotImplementedException("WriteNoCut");
+		{
+			char [] src = ligne.ToCharArray();
+			byte [] values = new byte[encoder.GetByteCount(src, 0, src.Length, true)];
+			encoder.GetBytes(src, 0, src.Length, values, 0, true);
+			_fs.Write(values, 0, values.Length);
+			_lineLength += values.Length;
 		}
 
 		public int LineLength

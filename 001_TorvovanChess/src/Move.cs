@@ -490,11 +490,11 @@ namespace Torvovan.Chess
 			Move pCoup;
 
 			// On trouve la ligne originale en remontant à reculons
-			for (pCoup = this ; pCoup.Position.Move == pCoup ; pCoup = pCoup.Position.PrecMove);
+			for (pCoup = this ; pCoup != null && pCoup.Position.Move == pCoup ; pCoup = pCoup.Position.PrecMove);
 			
 			// Il n'y a pas de promotion à faire si on est
 			// déjà tout en haut
-			if (pCoup.m_pPrec == null)
+			if (pCoup == null || pCoup.m_pPrec == null)
 				return;
 
 			// On relie le père en "auto-référence"
@@ -622,7 +622,7 @@ namespace Torvovan.Chess
 			if (pations.Suivant == null) return pations.GetDernier();
             
 			Move pAlt = pations.Resultante.Move;
-			if (pAlt != null) return pAlt.GetDernier();
+			if (pAlt != null) return pations.GetDernier();
 
 			return pations.GetDerniereAlternative().GetDernier();
 		}

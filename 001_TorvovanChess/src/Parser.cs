@@ -365,9 +365,13 @@ namespace Torvovan.Chess
 					// A blank is owed between lines only if text has already been collected.
 					if(sb.Length>0)
 						addBlank = true;
-					// le lecteur n'a pas verifié si l'on était déjà en fin de fichier avant
+					// en fin de fichier le commentaire s'arrête là, comme le texte des coups
 					if (m_sBuf == null)
-						continue; // fin de fichier
+					{ // fin de fichier
+						pos.Commentaire = sb.ToString();
+						m_nIndice = -1;
+						return;
+					}
 					m_nIndice = 0;
 				}
 				c = GetCChar(m_sBuf, m_nIndice);

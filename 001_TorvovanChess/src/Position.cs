@@ -658,8 +658,23 @@ namespace Torvovan.Chess
       if (!m_bCacheOK) { return null; }
 
       Position pNew = new Position(this, nDepart, nArrivee);
-      // Moving the king or a rook from its starting square removes the matching castling rights in
-      // the new position only.
+      // Moving the king or a rook from its starting square, or capturing a rook on it, removes the
+      // matching castling rights in the new position only.
+      switch (nArrivee)
+      {
+        case 0:
+          pNew.m_nGRBlanc = false;
+          break;
+        case 7:
+          pNew.m_nPRBlanc = false;
+          break;
+        case 56:
+          pNew.m_nGRNoir = false;
+          break;
+        case 63:
+          pNew.m_nPRNoir = false;
+          break;
+      }
       switch (nDepart)
       {
         case 4:
@@ -800,9 +815,10 @@ namespace Torvovan.Chess
         }
 
         // A pawn reaching the last line needs a promotion letter, either after '=' or directly.
-        // Any other letter rejects the move with null.
+        // Any other letter, or none, rejects the move with null.
         if ((lig == 7  && m_trait == CouleurPiece.Blanc) || (lig == 0 && m_trait == CouleurPiece.Noir))
         {
+          if (sLabel.Length <= offset || (sLabel[offset] == '=' && sLabel.Length <= offset + 1)) return null;
           // promotion
           if (sLabel[offset] == '=')
           {
@@ -918,7 +934,7 @@ namespace Torvovan.Chess
         else
         {
           // Up to 10 candidate pieces are collected. The first one that matches every hint given
-          // is chosen, and null is returned if none matches.
+          // and can play the move is chosen, and null is returned if none matches.
           int[] pos = new int[10];
           int n, j;
 
@@ -933,7 +949,7 @@ namespace Torvovan.Chess
             {
               if (nPartCol == 10 || nPartCol == GetCol(pos[j]))
               {
-                if (nPartLig == 10 || nPartLig == GetLig(pos[j]))
+                if ((nPartLig == 10 || nPartLig == GetLig(pos[j])) && Verifie(pos[j], nArrivee, out bool bPromo))
                 {
                   nDepart = pos[j];
                   break;
@@ -1049,7 +1065,8 @@ namespace Torvovan.Chess
     {
       // When -1 is passed, the king is searched for. With no king of that colour, the answer is
       // "not in check". With another square, the test is whether any opposing piece can reach that
-      // square.
+      // square. An empty square holds a piece of coulRoi for the test, as in Verifie's en passant
+      // branch, because PeutAller lets a pawn step diagonally only onto an occupied square.
       if (nCase == -1)  //locate the king
       {
         nCase = 0;
@@ -1057,15 +1074,14 @@ namespace Torvovan.Chess
         if (nCase == 64) return false;
       }
 
-      for (int i = 0; i < 64; i++)
+      bool bVide = m_ech[nCase].Vide, bEchec = false;
+      if (bVide) m_ech[nCase].Set(TypePiece.Pion, coulRoi);
+      for (int i = 0; i < 64 && !bEchec; i++)
       {
-        if (!m_ech[i].Vide && (m_ech[i].Couleur != coulRoi) &&
-          PeutAller(i, nCase))
-        {
-          return true;
-        }
+        bEchec = !m_ech[i].Vide && (m_ech[i].Couleur != coulRoi) && PeutAller(i, nCase);
       }
-      return false;
+      if (bVide) m_ech[nCase].Vider();
+      return bEchec;
     }
 
     /// <summary>
@@ -1237,12 +1253,11 @@ namespace Torvovan.Chess
       else if ((pOrig.GetPiece(depart).Type == TypePiece.Pion) &&
           (pOrig.EP == arrivee))  //en-passant capture
       {
-        // In this constructor the captured pawn is taken from the square stored in EP. The board
-        // square that gets emptied is on the arrival column and the start line, which is where the
-        // passed pawn actually stands.
-        others = pOrig.EP;
+        // The captured pawn stands on the arrival column and the start line, not on the square
+        // stored in EP; it is recorded from there and that square is emptied.
+        others = GetCase(GetCol(arrivee), GetLig(depart));
         m_pCoupPrec.SetPrise(m_ech[others], others);
-        m_ech[GetCase(GetCol(arrivee), GetLig(depart))].Vider();
+        m_ech[others].Vider();
       }
       else if (m_ech[depart].Est(TypePiece.Roi, CouleurPiece.Blanc)) //maybe roque (white)
       {

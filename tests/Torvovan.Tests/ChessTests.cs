@@ -61,11 +61,20 @@ namespace Torvovan.Tests
             Assert.Null(new Position("4kr2/8/8/8/8/8/8/R3K2R w KQ - 0 1").Joue("O-O", false));
             Assert.Null(new Position("4k3/8/8/8/8/8/8/R3K2R w Q - 0 1").Joue("O-O", false));
             Assert.NotNull(new Position("1r2k3/8/8/8/8/8/8/R3K2R w KQ - 0 1").Joue("O-O-O", false));
+            // A pawn attacks the empty squares the king passes over.
+            Position pawn = new Position("r3k2r/8/8/8/8/8/4p3/R3K2R w KQkq - 0 1");
+            Assert.Null(pawn.Joue("O-O", false));
+            Assert.Null(pawn.Joue("O-O-O", false));
+            Assert.Null(new Position("r3k2r/4P3/8/8/8/8/8/R3K2R b KQkq - 0 1").Joue("O-O", false));
             // Moving the king or a rook loses the right.
             Position moved = Play(new Position("4k3/8/8/8/8/8/8/R3K2R w KQ - 0 1"), "Kf1", "Kd8", "Ke1", "Ke8");
             Assert.Equal("4k3/8/8/8/8/8/8/R3K2R w - - 0 3", moved.FEN);
             Assert.Null(moved.Joue("O-O", false));
             Assert.Equal("4k3/8/8/8/8/8/8/1R2K2R b K - 0 1", new Position("4k3/8/8/8/8/8/8/R3K2R w KQ - 0 1").Joue("Rb1", false).FEN);
+            // So does losing a rook on its corner.
+            Position taken = new Position("r3k2r/8/8/8/8/8/6b1/R3K2R b KQkq - 0 1").Joue("Bxh1", false);
+            Assert.Equal("r3k2r/8/8/8/8/8/8/R3K2b w Qkq - 0 2", taken.FEN);
+            Assert.Null(taken.Joue("O-O", false));
         }
 
         [Fact]
@@ -74,6 +83,11 @@ namespace Torvovan.Tests
             Position pos = Play(new Position(), "e4", "a6", "e5", "d5", "exd6");
             Assert.Equal("rnbqkbnr/1pp1pppp/p2P4/8/8/8/PPPP1PPP/RNBQKBNR b KQkq - 0 3", pos.FEN);
             Assert.Equal("3. exd6", pos.PrecMove.GetLabel(true));
+            Piece prise = new Piece();
+            int square = 0;
+            Assert.True(pos.PrecMove.GetPrise(ref prise, ref square));
+            Assert.True(prise.Est(TypePiece.Pion, CouleurPiece.Noir));
+            Assert.Equal(Position.GetCase(3, 4), square);
         }
 
         [Fact]
@@ -87,6 +101,7 @@ namespace Torvovan.Tests
             Assert.Equal("4k3/8/8/8/8/8/8/K2r4 w - - 0 2", promoted.FEN);
             Assert.Equal("1... d1=R+", promoted.PrecMove.GetLabel(true));
             Assert.Null(pos.Joue("e8=K", false));
+            Assert.Null(pos.Joue("e8", false));
         }
 
         [Fact]
@@ -129,6 +144,8 @@ namespace Torvovan.Tests
             Assert.Equal("30. Qa1xb2+", taken.PrecMove.GetLabel(true));
             Assert.Same(taken, queens.Joue("Qa1xb2+", false));
             Assert.Equal("Qc3xb2+", queens.Joue("Qc3xb2", false).PrecMove.GetLabel(false));
+            // With no hint, the candidate that is not pinned plays.
+            Assert.Equal("4k3/8/8/8/8/8/3N4/KN5r b - - 0 1", Play(new Position("4k3/8/8/8/8/5N2/8/KN5r w - - 0 1"), "Nd2").FEN);
         }
 
         [Fact]
@@ -152,6 +169,14 @@ namespace Torvovan.Tests
             Assert.Same(main, d4.GetJusteAvant());
             Assert.Same(d5.PrecMove, c4Move.GetJusteAvant());
             Assert.Same(c4Move, e5.PrecMove.GetJusteAvant());
+            // 1... e5 (1... c5 2. Nf3 (2. Nc3) 2... d6 (2... Nc6)) 2. Nf3
+            Position c5 = e4.Joue("c5", false), nf3 = c5.Joue("Nf3", false);
+            c5.Joue("Nc3", false);
+            nf3.Joue("d6", false);
+            Move nc6 = nf3.Joue("Nc6", false).PrecMove;
+            Assert.Same(nc6, e5.Joue("Nf3", false).PrecMove.GetJusteAvant());
+            e5.PrecMove.Promote();
+            Assert.Same(e5.PrecMove, e4.Move);
             c4Move.Unlink();
             Assert.Null(d4.AlternativeSuivante);
             d5.PrecMove.Promote();
@@ -166,7 +191,7 @@ namespace Torvovan.Tests
         {
             string text = "[Event \"Open\"]\n[Site \"Paris\"]\n[Date \"2024.03.02\"]\n[Round \"4\"]\n[White \"Alpha\"]\n[Black \"Beta\"]\n[Result \"0-1\"]\n[ECO \"C20\"]\n"
                 + "[FEN \"4k3/8/8/8/8/8/4P3/4K3 w - - 0 1\"]\n[SetUp \"1\"]\n\n"
-                + "{Start} 1. e4 $14 {first\nline and\nsecond} (1. e3 Kd7 $2) 1... Kd8 ; rest ignored\n2. Kd2 0-1\n";
+                + "{Start} 1. e4 $14 {first\nline and\nsecond} (1. e3 Kd7 $2) 1... Kd8 ; rest ignored\n2. Kd2 0-1";
             Game game = new Game(Pgn(text), 0);
             Assert.Equal(new[] { "Open", "Paris", "2024.03.02", "4", "Alpha", "Beta" }, new[] { game.Event, game.Site, game.Date, game.Round, game.White, game.Black });
             Assert.Equal(GameResult.BlackWin, game.Result);
@@ -182,6 +207,8 @@ namespace Torvovan.Tests
             Move e3 = start.Move.Alternative;
             Assert.Equal("1. e3", e3.GetLabel(true));
             Assert.Equal("Kd7?", e3.Resultante.Move.GetLabel(false));
+            // A comment left open ends with the file.
+            Assert.Equal("never closed 2. Nf3", new Game(Pgn(Tags + "1. e4 {never closed\n2. Nf3\n"), 0).InitialPosition.Move.Resultante.Commentaire);
         }
 
         [Fact]
@@ -205,7 +232,7 @@ namespace Torvovan.Tests
         [Fact]
         public void SaveAsWritesAGameThatLoadsBack()
         {
-            Game game = new Game(Pgn(Tags + Variation), 0);
+            Game game = new Game(Pgn(Tags + "{Start} " + Variation), 0);
             string file = Path.GetTempFileName();
             File.Delete(file);
             game.SaveAs(file);
@@ -215,6 +242,7 @@ namespace Torvovan.Tests
             Game back = new Game(file, 0);
             Assert.Equal(Labels(game.InitialPosition, true), Labels(back.InitialPosition, true));
             Assert.Equal("d5!", back.InitialPosition.Move.Alternative.Resultante.Move.GetLabel(false));
+            Assert.Equal("Start", back.InitialPosition.Commentaire);
         }
 
         [Fact]
@@ -261,13 +289,16 @@ namespace Torvovan.Tests
         {
             string moves = "1. e4 e5 2. Nf3 Nc6 3. Bb5 a6 4. Ba4 Nf6 5. O-O Be7 6. Re1 b5 7. Bb3 d6 8. c3 O-O 9. h3 Nb8 10. d4 Nbd7 ";
             string comment = "{" + string.Join(" ", new string[40]).Replace(" ", "a bc def ghij ") + "end}";
-            Game game = new Game(Pgn(Tags + moves + comment + " 11. c4 1-0\n"), 0);
+            string annotator = comment.Substring(1, 112);
+            Game game = new Game(Pgn(Tags.Replace("\n\n", "\n[Annotator \"" + annotator + "\"]\n\n") + moves + comment + " 11. c4 1-0\n"), 0);
             string file = Path.GetTempFileName();
             File.Delete(file);
             game.SaveAs(file);
+            // Tag lines are not cut.
             foreach (string line in File.ReadAllLines(file))
-                Assert.True(line.Length <= 80, line);
+                Assert.True(line.Length <= 80 || line == "[Annotator \"" + annotator + "\"]", line);
             Game back = new Game(file, 0);
+            Assert.Equal(annotator, back.Headers["Annotator"]);
             Assert.Equal(Labels(game.InitialPosition, false), Labels(back.InitialPosition, false));
             Move last = back.InitialPosition.Move;
             while (last.Resultante.Move.Resultante.Move != null)
