@@ -52,7 +52,7 @@ namespace Torvovan.Uci.Common
                         s.WriteLine(_applicationName);
                         Assembly assembly = Assembly.GetEntryAssembly();
                         s.WriteLine("Version  : " + assembly.GetName().Version.ToString());
-                        s.WriteLine("Compiled : " + File.GetLastWriteTime(assembly.Location).ToString("dd/MM/yyyy hh:mm:ss"));
+                        s.WriteLine("Compiled : " + File.GetLastWriteTime(assembly.Location).ToString("dd/MM/yyyy HH:mm:ss"));
                     }
                 }
             }

@@ -119,6 +119,11 @@ namespace Torvovan.Uci.Common
 
             try
             {
+                // Every line, including the one that releases the waiter, is passed to
+                // subscribers first, so an echo is handled before the waiting Send returns.
+                if (OnDataReceived != null)
+                    OnDataReceived(answer);
+
                 // The lock pairs with the one in Send so the awaited prefix is set before the
                 // reply can be checked against it.
                 lock (this)
@@ -135,11 +140,6 @@ namespace Torvovan.Uci.Common
                         }
                     }
                 }
-
-                // Every line, including the one that released the waiter, is also passed to
-                // subscribers.
-                if (OnDataReceived != null)
-                    OnDataReceived(answer);
             }
             catch (Exception exception)
             {

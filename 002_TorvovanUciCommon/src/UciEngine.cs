@@ -205,6 +205,14 @@ namespace Torvovan.Uci.Common
             if (!string.IsNullOrEmpty(_lastPosCommand) && line.StartsWith(_lastPosCommand))
             {
                 moveListBegin = _lastPosCommand.Length;
+                // A command with no move list is extended past the "moves " keyword, as
+                // ReceiveMove adds it.
+                if (_lastPosCommand.IndexOf("moves") == -1)
+                {
+                    moveListBegin = line.IndexOf("moves ", moveListBegin);
+                    if (moveListBegin != -1)
+                        moveListBegin += 6;
+                }
             }
             else
 
@@ -272,8 +280,14 @@ namespace Torvovan.Uci.Common
 
         protected abstract void SendPosition(Position position);
 
+        /// <summary>
+        /// The move just sent, whose echo ReceiveMove takes as an acknowledgment.
+        /// </summary>
+        Move _sentMove;
+
         protected void SendMove(Move move)
         {
+            _sentMove = move;
             SendMove(move.ColDepart, move.LigDepart, move.ColArrivee, move.LigArrivee, move.Promo);
         }
 
@@ -323,11 +337,11 @@ namespace Torvovan.Uci.Common
             // return bestmove e2e4
             try
             {
-                // The board echoes the move just sent to it; a match with the last move played is
-                // taken as an echo and not reported as bestmove.
-                if (!_currentPos.Initiale)
+                // The board echoes the move just sent to it; a match with that move is taken as
+                // an echo and not reported as bestmove.
+                if (!_currentPos.Initiale && _sentMove != null)
                 {
-                    Move m = _currentPos.PrecMove;
+                    Move m = _sentMove;
                     if ((startCol == m.ColDepart) && (startLine == m.LigDepart)
                         && (destCol == m.ColArrivee) && (destLine == m.LigArrivee))
                     {

@@ -339,6 +339,10 @@ namespace Torvovan.Uci.Diamond
                 {
                     returnScore = IntVal(s, 9, 7);
                     returnScoreType = ScoreType.CP;
+                    if (s[10] == '-')
+                    {
+                        returnScore = -returnScore;
+                    }
                 }
                 else
                 {
@@ -373,7 +377,7 @@ namespace Torvovan.Uci.Diamond
                 returnElapsedTime = 1000 * ((hh * 60 + mm) * 60 + ss);
                 // Longer lines carry a node count ending at '/' and a PV filtered to file letters,
                 // rank digits, spaces and lowercase promotion letters; shorter lines take the PV
-                // from column 27 as it is.
+                // from column 27 without the line's closing CR.
                 if (s.Length > 40)
                 {
                     // This is the originally specified format for info : 108/ 1:37:18         +00.00 1:33    0°/ 13    ...
@@ -396,10 +400,10 @@ namespace Torvovan.Uci.Diamond
                 }
                 else
                 {
-                    returnPV = s.Substring(27);
+                    returnPV = s.Substring(27).TrimEnd('\r');
                 }
 
-                ReceivePV(returnPly, returnScoreType, returnScore, returnElapsedTime, 0, returnNodeCount, returnPV);
+                ReceivePV(returnPly, returnScoreType, returnScore, returnElapsedTime, returnNodeCount, 0, returnPV);
             }
             catch (Exception ex)
             {

@@ -297,6 +297,10 @@ namespace Torvovan.Uci.StarDiamond
                 {
                     scoreVal = IntVal(s, 10, 6);
                     scoreType = ScoreType.CP;
+                    if (s[10] == '-')
+                    {
+                        scoreVal = -scoreVal;
+                    }
                 }
                 else if (string.Compare(s, 11, "Mate", 0, 4) == 0)
                 {
@@ -364,11 +368,12 @@ namespace Torvovan.Uci.StarDiamond
                 }
                 else
                 {
-                    // Short lines carry the moves from a fixed column 28, with no node count.
-                    moves = s.Substring(28);
+                    // Short lines carry the moves from a fixed column 28, with no node count, up to
+                    // the line's closing CR.
+                    moves = s.Substring(28).TrimEnd('\r');
                 }
 
-                ReceivePV(ply, scoreType, scoreVal, time, 0, nodes, moves);
+                ReceivePV(ply, scoreType, scoreVal, time, nodes, 0, moves);
 
             }
             catch (Exception e)

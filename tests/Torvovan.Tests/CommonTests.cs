@@ -118,9 +118,18 @@ namespace Torvovan.Tests
                     Form form = DriverTests.Dialog();
                     form.Invoke(new MethodInvoker(delegate { ((Button)DriverTests.Find(form, "btnOK")).PerformClick(); }));
                     board.Attend("<<< M e2e4");
+                    // The computer thinks before it plays, so the driver is done with the GUI's move.
+                    Thread.Sleep(500);
                     process.StandardInput.WriteLine("m e7-e5");
                     process.StandardInput.Flush();
                     Assert.Equal("bestmove e7e5", engine.Attend("bestmove"));
+                    // The board's echoes of replayed moves are not its own moves.
+                    gui.Commandes.Ajoute("position startpos moves e2e4 e7e5 g1f3 g8f6 f3g1 f6g8");
+                    gui.Commandes.Ajoute("go");
+                    board.Attend("<<< U OFF");
+                    process.StandardInput.WriteLine("m a7-a6");
+                    process.StandardInput.Flush();
+                    Assert.Equal("bestmove a7a6", engine.Attend("bestmove"));
                     gui.Commandes.Ajoute("quit");
                     Assert.True(moteur.Join(5000));
                 }
@@ -169,6 +178,23 @@ namespace Torvovan.Tests
                 Script.Run(new Diamond(canal, false), canal, "setoption name Clear Logs", "quit");
                 Assert.Equal(new[] { "Log001.txt" }, Directory.GetFiles(folder).Select(Path.GetFileName).ToArray());
                 Assert.Contains("<<< quit", File.ReadAllText(Path.Combine(folder, "Log001.txt")));
+
+                // The program's own log gives its build time on the 24-hour clock.
+                string exe = typeof(DiamondDriver).Assembly.Location;
+                File.SetLastWriteTime(exe, new DateTime(2026, 12, 14, 20, 36, 26));
+                string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                ProcessStartInfo info = new ProcessStartInfo("mono", exe);
+                info.UseShellExecute = false;
+                info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
+                info.EnvironmentVariables["XDG_DATA_HOME"] = data;
+                using (Process program = Process.Start(info))
+                {
+                    program.StandardInput.WriteLine("quit");
+                    program.StandardInput.Close();
+                    program.StandardError.ReadToEnd();
+                    Assert.True(program.WaitForExit(20000));
+                }
+                Assert.Equal("Compiled : 14/12/2026 20:36:26", File.ReadAllLines(Path.Combine(data, "Torvovan.Uci.Diamond", "Log001.txt"))[2]);
             }
             finally
             {

@@ -115,8 +115,8 @@ namespace Torvovan.Tests
         public void SeveralMovesAreReplayedInMonitorModeAndASetUpIsSentPieceByPiece()
         {
             Canal canal = Board();
-            Script.Run(new Diamond(canal, false), canal, "isready", "position startpos moves e2e4 e7e5 g1f3", "go");
-            Assert.Equal(new[] { "N", "U ON", "M e2e4", "M e7e5", "M g1f3", "U OFF", "J" }, canal.Envoyes);
+            Script.Run(new Diamond(canal, false), canal, "isready", "position startpos", "go", "position startpos moves e2e4 e7e5 g1f3", "go");
+            Assert.Equal(new[] { "N", "J", "U ON", "M e2e4", "M e7e5", "M g1f3", "U OFF", "J" }, canal.Envoyes);
 
             canal = Board();
             List<string> sortie = Script.Run(new Diamond(canal, false), canal, "isready",
@@ -139,12 +139,12 @@ namespace Torvovan.Tests
         {
             Canal canal = Board();
             List<string> sortie = Script.Run(new Diamond(canal, false), canal, "isready", "position startpos", "go",
-                "board " + Ligne(Ligne(".   d 05  +01.25", 17, "00:01:30"), 34, "12345/ e2e4 e7e5 g1f3"),
-                "board " + Ligne(Ligne(".   d 07  -m    3", 17, "00:00:12"), 27, "g1f3 g8f6"),
+                "board " + Ligne(Ligne(".   d 05  -01.25", 17, "00:01:30"), 34, "12345/ e2e4 e7e5 g1f3\r"),
+                "board " + Ligne(Ligne(".   d 07  -m    3", 17, "00:00:12"), 27, "g1f3 g8f6\r"),
                 "board " + Ligne(Ligne(".   d 03  -Mate", 17, "01:00:01"), 27, "d1h5"),
                 "board .   x not an info line");
             Assert.Equal(new[] {
-                "info depth 5 score cp 125 time 90000 nps 12345 pv e2e4 e7e5 g1f3",
+                "info depth 5 score cp -125 time 90000 nodes 12345 pv e2e4 e7e5 g1f3",
                 "info depth 7 score mate -3 time 12000 pv g1f3 g8f6",
                 "info depth 3 score mate -1 time 3601000 pv d1h5" }, sortie.Skip(2));
         }
@@ -159,15 +159,15 @@ namespace Torvovan.Tests
             },
                 "uci", "isready", "ucinewgame", "position startpos moves e2e4", "go",
                 "board m e2-e4", "board m e7-e5",
-                "board " + Ligne(Ligne(".   d 05  +01.25", 17, "00:01:30"), 34, "12345/ e2e4 e7e5"),
-                "board " + Ligne(Ligne(".   d 07  -m   3", 17, "00:00:12"), 28, "g1f3"),
+                "board " + Ligne(Ligne(".   d 05  -01.25", 17, "00:01:30"), 34, "12345/ e2e4 e7e5\r"),
+                "board " + Ligne(Ligne(".   d 07  -m   3", 17, "00:00:12"), 28, "g1f3\r"),
                 "board m e7-e5");
             Assert.Equal(new[] {
                 "Star Diamond by J.Doe (Star Diamond) and R.Roe (UCI Driver)",
                 "id name Star Diamond", "id author J.Doe (Star Diamond) and R.Roe (UCI Driver)",
                 "option name Serial Port type combo default COM1 var COM1 var COM2 var COM3 var COM4 var COM5 var COM6 var COM7 var COM8 var COM9",
                 "option name OwnBook type check default true", "uciok", "readyok", "bestmove e7e5",
-                "info depth 5 score cp 125 time 90000 nps 12345 pv e2e4 e7e5",
+                "info depth 5 score cp -125 time 90000 nodes 12345 pv e2e4 e7e5",
                 "info depth 7 score mate -3 time 12000 pv g1f3" }, sortie);
             Assert.Equal(new[] { "N", "L", "M e2e4" }, canal.Envoyes);
         }
