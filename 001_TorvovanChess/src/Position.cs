@@ -660,22 +660,8 @@ namespace Torvovan.Chess
       Position pNew = new Position(this, nDepart, nArrivee);
       // Moving the king or a rook from its starting square, or capturing a rook on it, removes the
       // matching castling rights in the new position only.
-      switch (nArrivee)
-      {
-        case 0:
-          pNew.m_nGRBlanc = false;
-          break;
-        case 7:
-          pNew.m_nPRBlanc = false;
-          break;
-        case 56:
-          pNew.m_nGRNoir = false;
-          break;
-        case 63:
-          pNew.m_nPRNoir = false;
-          break;
-      }
-      switch (nDepart)
+      foreach (int nCase in new int[] { nDepart, nArrivee })
+      switch (nCase)
       {
         case 4:
           pNew.m_nPRBlanc = false;
