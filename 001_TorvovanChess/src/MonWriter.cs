@@ -50,14 +50,7 @@ namespace Torvovan.Chess
 		/// </summary>
 		public void Write(string ligne)
 		{
-			// recoder le string en byte non-unicode
-			
-			char [] src = ligne.ToCharArray();
-			// flush true resets the encoder state after each call, so no partial characters carry
-			// over between writes.
-			int nByte = encoder.GetByteCount(src, 0, src.Length, true);
-			byte [] values = new byte[nByte];
-			encoder.GetBytes(src,0,src.Length,values,0,true);
+			byte [] values = Encode(ligne);
 
 			int start = 0;
 			int length = values.Length;
@@ -189,11 +182,23 @@ namespace Torvovan.Chess
 		/// </summary>
 		public void WriteNoCut(string ligne)
 		{
-			char [] src = ligne.ToCharArray();
-			byte [] values = new byte[encoder.GetByteCount(src, 0, src.Length, true)];
-			encoder.GetBytes(src, 0, src.Length, values, 0, true);
+			byte [] values = Encode(ligne);
 			_fs.Write(values, 0, values.Length);
 			_lineLength += values.Length;
+		}
+
+		/// <summary>
+		/// recoder le string en byte non-unicode
+		/// </summary>
+		private byte[] Encode(string ligne)
+		{
+			char [] src = ligne.ToCharArray();
+			// flush true resets the encoder state after each call, so no partial characters carry
+			// over between writes.
+			int nByte = encoder.GetByteCount(src, 0, src.Length, true);
+			byte [] values = new byte[nByte];
+			encoder.GetBytes(src,0,src.Length,values,0,true);
+			return values;
 		}
 
 		public int LineLength

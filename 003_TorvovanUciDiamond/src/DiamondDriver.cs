@@ -339,10 +339,6 @@ namespace Torvovan.Uci.Diamond
                 {
                     returnScore = IntVal(s, 9, 7);
                     returnScoreType = ScoreType.CP;
-                    if (s[10] == '-')
-                    {
-                        returnScore = -returnScore;
-                    }
                 }
                 else
                 {
@@ -350,10 +346,6 @@ namespace Torvovan.Uci.Diamond
                     {
                         returnScoreType = ScoreType.Mate;
                         returnScore = 1;
-                        if (s[10] == '-')
-                        {
-                            returnScore = -returnScore;
-                        }
                     }
                     else
                     {
@@ -361,12 +353,13 @@ namespace Torvovan.Uci.Diamond
                         {
                             returnScoreType = ScoreType.Mate;
                             returnScore = IntVal(s, 15, 2);
-                            if (s[10] == '-')
-                            {
-                                returnScore = -returnScore;
-                            }
                         }
                     }
+                }
+                // The sign at column 10 goes with every kind of score.
+                if (s[10] == '-')
+                {
+                    returnScore = -returnScore;
                 }
                 int returnStartColumn = FindNonSpace(s, 17);
                 int hh = IntVal(s, returnStartColumn, 2);

@@ -297,10 +297,6 @@ namespace Torvovan.Uci.StarDiamond
                 {
                     scoreVal = IntVal(s, 10, 6);
                     scoreType = ScoreType.CP;
-                    if (s[10] == '-')
-                    {
-                        scoreVal = -scoreVal;
-                    }
                 }
                 else if (string.Compare(s, 11, "Mate", 0, 4) == 0)
                 {
@@ -308,20 +304,17 @@ namespace Torvovan.Uci.StarDiamond
                     // A bare "Mate" has no distance, so it is reported as mate in one with the
                     // sign taken from index 10.
                     scoreVal = 1;
-                    if (s[10] == '-')
-                    {
-                        scoreVal = -scoreVal;
-                    }
                 }
                 else if (string.Compare(s, 11, "m ", 0, 2) == 0)
                 {
                     scoreType = ScoreType.Mate;
 
                     scoreVal = IntVal(s, 14, 2);
-                    if (s[10] == '-')
-                    {
-                        scoreVal = -scoreVal;
-                    }
+                }
+                // The sign at index 10 goes with every kind of score.
+                if (s[10] == '-')
+                {
+                    scoreVal = -scoreVal;
                 }
 
                 
