@@ -77,6 +77,7 @@ namespace Torvovan.Uci.StarDiamond
             base.HandleUci();
 
             WriteReply("option name Serial Port type combo default COM1 var COM1 var COM2 var COM3 var COM4 var COM5 var COM6 var COM7 var COM8 var COM9");
+            WriteReply("option name Clear Logs type button");
             WriteReply("option name OwnBook type check default true");
         }
 

@@ -166,6 +166,7 @@ namespace Torvovan.Tests
                 "Star Diamond by J.Doe (Star Diamond) and R.Roe (UCI Driver)",
                 "id name Star Diamond", "id author J.Doe (Star Diamond) and R.Roe (UCI Driver)",
                 "option name Serial Port type combo default COM1 var COM1 var COM2 var COM3 var COM4 var COM5 var COM6 var COM7 var COM8 var COM9",
+                "option name Clear Logs type button",
                 "option name OwnBook type check default true", "uciok", "readyok", "bestmove e7e5",
                 "info depth 5 score cp -125 time 90000 nodes 12345 pv e2e4 e7e5",
                 "info depth 7 score mate -3 time 12000 pv g1f3" }, sortie);
