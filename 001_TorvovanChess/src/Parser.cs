@@ -148,8 +148,8 @@ namespace Torvovan.Chess
 					return Typ.Fin;
 				}
 				// A '[' line is a tag header of the next game and ends move parsing; an empty line
-				// would throw here on m_sBuf[0].
-				if (m_sBuf[0] == '[')
+				// is read as an end of line.
+				if (m_sBuf.Length > 0 && m_sBuf[0] == '[')
 				{
 					token = null;
 					return Typ.Fin;

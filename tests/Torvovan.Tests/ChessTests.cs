@@ -119,6 +119,7 @@ namespace Torvovan.Tests
             // A pawn does not jump over a piece.
             Position blocked = new Position("4k3/8/8/8/8/4n3/4P3/4K3 w - - 0 1");
             Assert.Null(blocked.Joue(Position.GetCase(4, 1), Position.GetCase(4, 3), null));
+            Assert.Null(new Position("4k3/4p3/4N3/8/8/8/8/4K3 b - - 0 1").Joue(Position.GetCase(4, 6), Position.GetCase(4, 4), null));
             Assert.Null(start.Joue("Bc1", false));
         }
 
@@ -207,6 +208,8 @@ namespace Torvovan.Tests
             Move e3 = start.Move.Alternative;
             Assert.Equal("1. e3", e3.GetLabel(true));
             Assert.Equal("Kd7?", e3.Resultante.Move.GetLabel(false));
+            // An empty line in the moves is only an end of line.
+            Assert.Equal(new[] { "e4", "e5", "Nf3" }, Labels(new Game(Pgn(Tags + "1. e4 e5\n\n2. Nf3 1-0\n"), 0).InitialPosition, false));
             // A comment left open ends with the file.
             Assert.Equal("never closed 2. Nf3", new Game(Pgn(Tags + "1. e4 {never closed\n2. Nf3\n"), 0).InitialPosition.Move.Resultante.Commentaire);
         }
@@ -288,7 +291,8 @@ namespace Torvovan.Tests
         public void SavedLinesAreWrappedAt80Columns()
         {
             string moves = "1. e4 e5 2. Nf3 Nc6 3. Bb5 a6 4. Ba4 Nf6 5. O-O Be7 6. Re1 b5 7. Bb3 d6 8. c3 O-O 9. h3 Nb8 10. d4 Nbd7 ";
-            string comment = "{" + string.Join(" ", new string[40]).Replace(" ", "a bc def ghij ") + "end}";
+            string longWord = new string('x', 90);
+            string comment = "{" + string.Join(" ", new string[40]).Replace(" ", "a bc def ghij ") + longWord + " end}";
             string annotator = comment.Substring(1, 112);
             Game game = new Game(Pgn(Tags.Replace("\n\n", "\n[Annotator \"" + annotator + "\"]\n\n") + moves + comment + " 11. c4 1-0\n"), 0);
             string file = Path.GetTempFileName();
@@ -296,7 +300,7 @@ namespace Torvovan.Tests
             game.SaveAs(file);
             // Tag lines are not cut.
             foreach (string line in File.ReadAllLines(file))
-                Assert.True(line.Length <= 80 || line == "[Annotator \"" + annotator + "\"]", line);
+                Assert.True(line.Length <= 80 || line == "[Annotator \"" + annotator + "\"]" || line == longWord, line);
             Game back = new Game(file, 0);
             Assert.Equal(annotator, back.Headers["Annotator"]);
             Assert.Equal(Labels(game.InitialPosition, false), Labels(back.InitialPosition, false));
