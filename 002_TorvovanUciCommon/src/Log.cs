@@ -61,8 +61,10 @@ namespace Torvovan.Uci.Common
         public static void ClearAll()
         {
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\" + _applicationName;
-            foreach (string file in Directory.GetFiles(folder, "Log*.txt"))
-                File.Delete(file);
+            // The folder exists only once logging to a file has been turned on.
+            if (Directory.Exists(folder))
+                foreach (string file in Directory.GetFiles(folder, "Log*.txt"))
+                    File.Delete(file);
             // After clearing, logging restarts in a new file if it was active.
             if (_logFile != null)
             {

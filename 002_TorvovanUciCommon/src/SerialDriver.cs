@@ -12,6 +12,7 @@ namespace Torvovan.Uci.Common
         SerialPort _port;
         AutoResetEvent _event;
         string _awaitedAnswer;
+        Thread _lecture;
         #endregion
 
         public string PortName
@@ -42,6 +43,8 @@ namespace Torvovan.Uci.Common
                 {
                     if (_port != null)
                         _port.Dispose();
+                    if (_lecture != null)
+                        _lecture.Join();
                     // The event is closed only on explicit dispose; the finalizer path touches no
                     // managed objects.
                     _event.Close();
@@ -61,6 +64,10 @@ namespace Torvovan.Uci.Common
             if (_port != null)
             {
                 _port.Dispose();
+                // The reading thread ends within its read timeout; until then it could take a
+                // line of the port opened next.
+                if (_lecture != null)
+                    _lecture.Join();
                 _port = null;
             }
 
@@ -80,9 +87,9 @@ namespace Torvovan.Uci.Common
             // The lines are read on a background thread started only after Open, so nothing
             // arrives before the port is fully set up. It stands in for the DataReceived event,
             // which Mono never raises.
-            Thread lecture = new Thread(new ParameterizedThreadStart(LitPort));
-            lecture.IsBackground = true;
-            lecture.Start(_port);
+            _lecture = new Thread(new ParameterizedThreadStart(LitPort));
+            _lecture.IsBackground = true;
+            _lecture.Start(_port);
         }
 
         /// <summary>
@@ -115,10 +122,11 @@ namespace Torvovan.Uci.Common
             // ReadLine blocks on the reading thread until a newline arrives; the board is expected
             // to end every reply with one, as Send does.
             string answer = ((SerialPort)sender).ReadLine();
-            Log.WriteLine("Serial RCV : " + answer);
 
             try
             {
+                Log.WriteLine("Serial RCV : " + answer);
+
                 // Every line, including the one that releases the waiter, is passed to
                 // subscribers first, so an echo is handled before the waiting Send returns.
                 if (OnDataReceived != null)
@@ -158,13 +166,15 @@ namespace Torvovan.Uci.Common
 
         /// <summary>
         /// Returns false if no line starting with the answer arrives within the timeout. The
-        /// awaited answer is set before sending so a fast reply is not missed.
+        /// awaited answer is set before sending so a fast reply is not missed, and a reply that
+        /// came after an earlier wait timed out no longer counts.
         /// </summary>
         public bool Send(string message, string answer, int timeoutMillisec)
         {
             lock (this)
             {
                 _awaitedAnswer = answer;
+                _event.Reset();
             }
             Send(message);
             return _event.WaitOne(timeoutMillisec, false);

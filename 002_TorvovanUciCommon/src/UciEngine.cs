@@ -44,6 +44,9 @@ namespace Torvovan.Uci.Common
                 try
                 {
                     string command = ReadCommand();
+                    // The end of the input, when the GUI closes the pipe, is taken as quit.
+                    if (command == null)
+                        command = "quit";
 
                     int begin = command.IndexOf(' ');
                     string word = (begin < 0 ? command : command.Substring(0, begin)).ToLower();
@@ -232,8 +235,9 @@ namespace Torvovan.Uci.Common
                 else
                     _currentPos = new Position(line.Substring(PositionLength + 4, positionEnd - PositionLength - 4));
 
-                if (CanDoMonitor)
-                    SendPosition(_currentPos);
+                // Sent in any case, so that a board with no monitor mode also holds it when no
+                // more than one move follows.
+                SendPosition(_currentPos);
             }
             // No new moves means the board already holds the position and just needs to play.
             if (moveListBegin == -1 || moveListBegin >= line.Length)
@@ -295,14 +299,14 @@ namespace Torvovan.Uci.Common
 
         protected Move[] HandleMoves(string moveList)
         {
-            string[] moves = moveList.Trim().Split(spaces);
+            string[] moves = moveList.Trim().Split(spaces, StringSplitOptions.RemoveEmptyEntries);
             int length = moves.Length;
             Move[] result = new Move[length];
             for (int pos = 0; pos < length; pos++)
             {
                 string move = moves[pos];
                 // Tokens that are not 4 or 5 characters long are skipped and leave a null in the
-                // result, so callers may see null entries.
+                // result, so callers may see null entries; doubled spaces give no token.
                 if ((move.Length == 4) || (move.Length == 5))
                 {
                     // Long algebraic squares map to 0-based column and line, e.g. "e2" gives

@@ -98,6 +98,25 @@ namespace Torvovan.Tests
                     process.BeginOutputReadLine();
                     board.Attend("Board on");
 
+                    // A reply that comes after its wait timed out does not answer the next wait.
+                    using (SerialDriver serie = new SerialDriver())
+                    {
+                        ManualResetEvent tard = new ManualResetEvent(false);
+                        serie.Connect(port, 9600);
+                        serie.OnDataReceived += delegate(string ligne) { if (ligne.StartsWith("After")) tard.Set(); };
+                        Assert.False(serie.Send("S 4", "Level", 100));
+                        process.StandardInput.Write("Level - N3\nAfter\n");
+                        process.StandardInput.Flush();
+                        Assert.True(tard.WaitOne(5000));
+                        Assert.False(serie.Send("S 4", "Level", 500));
+                    }
+                    // The reading thread of a closed port takes no line of the one opened next.
+                    using (SerialDriver suivant = new SerialDriver())
+                    {
+                        suivant.Connect(port, 9600);
+                        Assert.True(suivant.Send("N", "New Game", 2000));
+                    }
+
                     Entree gui = new Entree();
                     Tuyau engine = new Tuyau();
                     Console.SetIn(gui);
@@ -120,8 +139,10 @@ namespace Torvovan.Tests
                     board.Attend("<<< M e2e4");
                     // The computer thinks before it plays, so the driver is done with the GUI's move.
                     Thread.Sleep(500);
-                    process.StandardInput.WriteLine("m e7-e5");
+                    // Two lines that come at once are both read.
+                    process.StandardInput.Write(DriverTests.Ligne(DriverTests.Ligne(".   d 05  +00.25", 17, "00:00:02"), 27, "e7e5") + "\nm e7-e5\n");
                     process.StandardInput.Flush();
+                    Assert.Equal("info depth 5 score cp 25 time 2000 pv e7e5", engine.Attend("info"));
                     Assert.Equal("bestmove e7e5", engine.Attend("bestmove"));
                     // The board's echoes of replayed moves are not its own moves.
                     gui.Commandes.Ajoute("position startpos moves e2e4 e7e5 g1f3 g8f6 f3g1 f6g8");
@@ -166,6 +187,12 @@ namespace Torvovan.Tests
                 Log.LogToFile = false;
                 Log.LogToFile = true;
                 Log.WriteLine("second");
+                // The engine and the serial line write at once.
+                Thread serie = new Thread(delegate() { for (int i = 0; i < 100; i++) Log.WriteLine("serial"); });
+                serie.Start();
+                for (int i = 0; i < 100; i++)
+                    Log.WriteLine("engine");
+                serie.Join();
                 string[] files = Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f).ToArray();
                 Assert.Equal(new[] { "Log001.txt", "Log002.txt" }, files);
                 string[] lines = File.ReadAllLines(Path.Combine(folder, "Log002.txt"));
@@ -173,6 +200,7 @@ namespace Torvovan.Tests
                 Assert.StartsWith("Version  : ", lines[1]);
                 Assert.StartsWith("Compiled : ", lines[2]);
                 Assert.Equal("second", lines[3]);
+                Assert.Equal(200, lines.Count(l => l == "serial" || l == "engine"));
 
                 Canal canal = new Canal();
                 Script.Run(new Diamond(canal, false), canal, "setoption name Clear Logs", "quit");
@@ -199,6 +227,27 @@ namespace Torvovan.Tests
             finally
             {
                 Log.LogToFile = false;
+            }
+        }
+
+        [Fact]
+        public void TheEngineQuitsWhenTheGuiClosesItsInput()
+        {
+            TextReader entree = Console.In;
+            TextWriter sortie = Console.Out;
+            try
+            {
+                Console.SetIn(new StringReader("uci\n"));
+                Console.SetOut(new StringWriter());
+                Thread moteur = new Thread(new DiamondDriver().Run);
+                moteur.IsBackground = true;
+                moteur.Start();
+                Assert.True(moteur.Join(5000));
+            }
+            finally
+            {
+                Console.SetIn(entree);
+                Console.SetOut(sortie);
             }
         }
 
