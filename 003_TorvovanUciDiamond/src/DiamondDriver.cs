@@ -250,9 +250,9 @@ namespace Torvovan.Uci.Diamond
                 int returnDestColumn = s[p++] - 'a';
                 int returnDestLine = s[p++] - '1';
                 TypePiece returnPromotion = TypePiece.Vide;
-                // A '/' after the destination square brings a promotion piece letter; a line
-                // ending right after the destination throws and is only logged.
-                if (s[p++] == '/')
+                // A '/' after the destination square brings a promotion piece letter; the line
+                // may also end right after the destination.
+                if (p < s.Length && s[p++] == '/')
                 {
                     returnPromotion = Piece.Parse(s[p]);
                 }
@@ -273,12 +273,13 @@ namespace Torvovan.Uci.Diamond
         protected override void MonitorMode(bool monitorMode)
         {
             EnsureConnection();
-            if (monitorMode)
+            // Without a connection nothing is sent, as in MoveNow.
+            if (monitorMode && _driver != null)
             {
                 // The answers are awaited for 2 s, but the result is not checked.
                 _driver.Send("U ON", ".Referee on", 2000);
             }
-            else
+            else if (_driver != null)
             {
                 _driver.Send("U OFF", ".Referee off", 2000);
             }
@@ -305,7 +306,10 @@ namespace Torvovan.Uci.Diamond
             }
 
             // Waits up to 1 s for a line beginning with "m ".
-            _driver.Send(buffer.ToString(), "m ", 1000);
+            if (_driver != null)
+            {
+                _driver.Send(buffer.ToString(), "m ", 1000);
+            }
         }
 
         protected override void MoveNow()
@@ -362,11 +366,12 @@ namespace Torvovan.Uci.Diamond
                     returnScore = -returnScore;
                 }
                 int returnStartColumn = FindNonSpace(s, 17);
+                int colon = s.IndexOf(':', returnStartColumn);
                 int hh = IntVal(s, returnStartColumn, 2);
-                int mm = IntVal(s, returnStartColumn + 3, 2);
-                int ss = IntVal(s, returnStartColumn + 6, 2);
-                // Time is read as hh:mm:ss and converted to milliseconds, so 1:37:18 gives 5 838
-                // 000.
+                int mm = IntVal(s, colon + 1, 2);
+                int ss = IntVal(s, colon + 4, 2);
+                // Time is read as hh:mm:ss or h:mm:ss, minutes and seconds after the first ':',
+                // and converted to milliseconds, so 1:37:18 gives 5 838 000.
                 returnElapsedTime = 1000 * ((hh * 60 + mm) * 60 + ss);
                 // Longer lines carry a node count ending at '/' and a PV filtered to file letters,
                 // rank digits, spaces and lowercase promotion letters; shorter lines take the PV
@@ -430,8 +435,9 @@ namespace Torvovan.Uci.Diamond
         	}
             EnsureConnection();
             // Set-up positions are sent as "pc" plus piece letters and squares, White first, then
-            // 'b' before the first Black piece, then '+' or '-' for the side to move.
-            if (pos.Setup)
+            // 'b' before the first Black piece, then '+' or '-' for the side to move. Without a
+            // connection nothing is sent, as in MoveNow.
+            if (pos.Setup && _driver != null)
             {
                 StringBuilder builder = new StringBuilder();
                 builder.Append('p');
@@ -493,7 +499,7 @@ namespace Torvovan.Uci.Diamond
                 _driver.Send("p", ".1", 2000);
                 System.Threading.Thread.Sleep(200);
             }
-            else
+            else if (_driver != null)
             {
                 _driver.Send("N", "New Game", 5000);
             }
@@ -510,7 +516,11 @@ namespace Torvovan.Uci.Diamond
                     string outputFile = window.OutputFile;
                     if (!string.IsNullOrEmpty(outputFile))
                     {
-                        // Kept open for the life of the driver and closed when the GUI quits.
+                        // Kept open until the next game's file or until the GUI quits.
+                        if (_outputFile != null)
+                        {
+                            _outputFile.Close();
+                        }
                         _outputFile = File.CreateText(outputFile);
                     }
                 }

@@ -317,6 +317,8 @@ namespace Torvovan.Uci.Diamond
             if (_channel != null)
             {
                 _channel.OnDataReceived += new DataReceivedCallback(_channel_OnDataReceived);
+                // However the window is closed, the handler is detached, as OK does.
+                FormClosed += delegate { _channel.OnDataReceived -= new DataReceivedCallback(_channel_OnDataReceived); };
             }
         }
 
@@ -423,7 +425,9 @@ namespace Torvovan.Uci.Diamond
                 catch (Exception exc)
                 {
                     MessageBox.Show(exc.Message, "Unable to load level description");
-                    // Without the level file the lists stay empty and no level request is sent.
+                    // Without the level file the lists stay empty and no level request is sent;
+                    // the next dialog tries to load it again.
+                    _levels = null;
                     return;
                 }
             }

@@ -36,8 +36,9 @@ namespace Torvovan.Uci.StarDiamond
             if (_channel != null)
             {
                 // Level replies come through the same channel the driver uses, so the form listens
-                // while it is open.
+                // while it is open; however it is closed, the handler is detached.
                 _channel.OnDataReceived += new DataReceivedCallback(_channel_OnDataReceived);
+                FormClosed += delegate { _channel.OnDataReceived -= new DataReceivedCallback(_channel_OnDataReceived); };
             }
         }
 
@@ -128,6 +129,8 @@ namespace Torvovan.Uci.StarDiamond
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message, "Unable to load level description");
+                    // The next dialog tries to load it again.
+                    _levels = null;
                     return;
                 }
             }

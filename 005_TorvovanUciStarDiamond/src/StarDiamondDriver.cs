@@ -233,11 +233,12 @@ namespace Torvovan.Uci.StarDiamond
         protected override void MonitorMode(bool monitorMode)
         {
             EnsureConnection();
-            if (monitorMode)
+            // Without a connection nothing is sent, as in MoveNow.
+            if (monitorMode && _driver != null)
             {
                 _driver.Send("U ON", ".Referee on", 2000);
             }
-            else
+            else if (_driver != null)
             {
                 _driver.Send("U OFF", ".Referee off", 2000);
             }
@@ -265,7 +266,10 @@ namespace Torvovan.Uci.StarDiamond
                 }
 
                 // Waits up to one second for the device to acknowledge with a line starting "m ".
-                _driver.Send(move.ToString(), "m ", 1000);
+                if (_driver != null)
+                {
+                    _driver.Send(move.ToString(), "m ", 1000);
+                }
             }
         }
 
@@ -319,12 +323,13 @@ namespace Torvovan.Uci.StarDiamond
                 }
 
                 
-                // The time field follows in h:mm:ss form with two-character fields at offsets 0, 3
-                // and 6, so "0:01:30" gives 90000 ms.
+                // The time field follows in h:mm:ss form, minutes and seconds after the first ':',
+                // so "0:01:30" gives 90000 ms.
                 int i = FindNonSpace(s, 17);
+                int colon = s.IndexOf(':', i);
                 int hours = IntVal(s, i, 2);
-                int minutes = IntVal(s, i + 3, 2);
-                int secs = IntVal(s, i + 6, 2);
+                int minutes = IntVal(s, colon + 1, 2);
+                int secs = IntVal(s, colon + 4, 2);
 
                 int time = 1000 * (hours * 3600 + minutes * 60 + secs);
                 int nodes= 0;
@@ -405,8 +410,8 @@ namespace Torvovan.Uci.StarDiamond
             {
                 EnsureConnection();
                 // A set-up position is sent piece by piece; otherwise the device is simply reset
-                // to a new game.
-                if (pos.Setup)
+                // to a new game. Without a connection nothing is sent, as in MoveNow.
+                if (pos.Setup && _driver != null)
                 {
                     StringBuilder setupcmd = new StringBuilder();
                     setupcmd.Append('p');
@@ -475,7 +480,7 @@ namespace Torvovan.Uci.StarDiamond
                     // command.
                     System.Threading.Thread.Sleep(200);
                 }
-                else
+                else if (_driver != null)
                 {
                     _driver.Send("N", "New Game", 5000);
                 }
@@ -493,7 +498,11 @@ namespace Torvovan.Uci.StarDiamond
                         string file = form.OutputFile;
                         if (!string.IsNullOrEmpty(file))
                         {
-                            // Any earlier output file is not closed before this one is created.
+                            // Any earlier output file is closed before this one is created.
+                            if (_outputFile != null)
+                            {
+                                _outputFile.Close();
+                            }
                             _outputFile = System.IO.File.CreateText(file);
                         }
                     }

@@ -90,7 +90,7 @@ namespace Torvovan.Tests
                 ((Button)Find(form, "btnOK")).PerformClick();
             }, "uci", "isready", "ucinewgame", "position startpos moves e2e4", "go",
                 "board m e2-e4\r", "board m e7-e5\r",
-                "position startpos moves e2e4 e7e5 g1f3", "go", "board m b8-c6\r");
+                "position startpos moves e2e4 e7e5 g1f3", "go", "board m b8-c6");
             Assert.Equal(new[] {
                 "Novag Diamond by J.Smith (Diamond) and P.Martin (UCI Driver)",
                 "id name Novag Diamond", "id author J.Smith (Diamond) and P.Martin (UCI Driver)",
@@ -141,12 +141,12 @@ namespace Torvovan.Tests
             List<string> sortie = Script.Run(new Diamond(canal, false), canal, "isready", "position startpos", "go",
                 "board " + Ligne(Ligne(".   d 05  -01.25", 17, "00:01:30"), 34, "12345/ e2e4 e7e5 g1f3\r"),
                 "board " + Ligne(Ligne(".   d 07  -m    3", 17, "00:00:12"), 27, "g1f3 g8f6\r"),
-                "board " + Ligne(Ligne(".   d 03  -Mate", 17, "01:00:01"), 27, "d1h5"),
+                "board " + Ligne(Ligne(".   d 03  -Mate", 18, "1:37:18"), 27, "d1h5"),
                 "board .   x not an info line");
             Assert.Equal(new[] {
                 "info depth 5 score cp -125 time 90000 nodes 12345 pv e2e4 e7e5 g1f3",
                 "info depth 7 score mate -3 time 12000 pv g1f3 g8f6",
-                "info depth 3 score mate -1 time 3601000 pv d1h5" }, sortie.Skip(2));
+                "info depth 3 score mate -1 time 5838000 pv d1h5" }, sortie.Skip(2));
         }
 
         [Fact]
@@ -159,7 +159,7 @@ namespace Torvovan.Tests
             },
                 "uci", "isready", "ucinewgame", "position startpos moves e2e4", "go",
                 "board m e2-e4", "board m e7-e5",
-                "board " + Ligne(Ligne(".   d 05  -01.25", 17, "00:01:30"), 34, "12345/ e2e4 e7e5\r"),
+                "board " + Ligne(Ligne(".   d 05  -01.25", 18, "0:01:30"), 34, "12345/ e2e4 e7e5\r"),
                 "board " + Ligne(Ligne(".   d 07  -m   3", 17, "00:00:12"), 28, "g1f3\r"),
                 "board m e7-e5");
             Assert.Equal(new[] {
@@ -206,16 +206,74 @@ namespace Torvovan.Tests
         }
 
         [Fact]
-        public void SavedMessagesAreClosedWhenTheGuiQuits()
+        public void SavedMessagesAreClosedAtTheNextGamesFileAndWhenTheGuiQuits()
         {
             foreach (bool star in new[] { false, true })
             {
                 Canal canal = Board();
-                UciEngine driver = star ? (UciEngine)new StarDiamond(canal, false) : new Diamond(canal, false);
-                string file = Path.GetTempFileName();
-                driver.GetType().BaseType.GetField("_outputFile", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(driver, File.CreateText(file));
-                Script.Run(driver, canal, "isready", "position startpos moves e2e4", "go", "board m e7-e5", "quit");
-                Assert.Equal("m e7-e5" + Environment.NewLine, File.ReadAllText(file));
+                UciEngine driver = star ? (UciEngine)new StarDiamond(canal, true) : new Diamond(canal, true);
+                string first = Path.GetTempFileName(), second = Path.GetTempFileName();
+                driver.GetType().BaseType.GetField("_outputFile", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(driver, File.CreateText(first));
+                RunWithDialog(driver, canal, delegate(Form form)
+                {
+                    form.GetType().GetField("_outputFile", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, second);
+                    ((CheckBox)Find(form, "chkSaveMessages")).Checked = true;
+                    ((Button)Find(form, "btnOK")).PerformClick();
+                }, "isready", "board first game", "ucinewgame", "position startpos moves e2e4", "go", "board m e7-e5", "quit");
+                Assert.StartsWith("first game" + Environment.NewLine, File.ReadAllText(first));
+                Assert.Equal("m e7-e5" + Environment.NewLine, File.ReadAllText(second));
+            }
+        }
+
+        [Fact]
+        public void DialogClosedWithoutOkNoLongerListensToTheBoard()
+        {
+            foreach (bool star in new[] { false, true })
+            {
+                Canal canal = Board();
+                UciEngine driver = star ? (UciEngine)new StarDiamond(canal, true) : new Diamond(canal, true);
+                RunWithDialog(driver, canal, delegate(Form form) { form.Close(); }, "ucinewgame", "position startpos moves d2d4", "go");
+                canal.Recoit("Level - N4");
+            }
+        }
+
+        [Fact]
+        public void WithNoBoardNothingIsSentAndNoErrorReachesTheGui()
+        {
+            bool fini = false;
+            // Answers the "Unable to connect" boxes and the parameters dialog as a user would.
+            Thread utilisateur = new Thread(delegate()
+            {
+                while (!fini)
+                {
+                    Thread.Sleep(100);
+                    try
+                    {
+                        foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                            if (f.Visible && (f.Text.StartsWith("Unable to connect") || f.Text.Contains("UCI Driver")))
+                                f.BeginInvoke(new MethodInvoker(f.Close));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // A window opened or closed meanwhile: the next round sees it.
+                    }
+                }
+            });
+            utilisateur.Start();
+            try
+            {
+                foreach (bool star in new[] { false, true })
+                {
+                    UciEngine driver = star ? (UciEngine)new StarDiamondDriver() : new DiamondDriver();
+                    List<string> sortie = Script.Run(driver, new Canal(), "setoption name Serial Port value " + Path.Combine(Path.GetTempPath(), "no-board"),
+                        "isready", "position startpos moves e2e4 e7e5 g1f3", "go", "position startpos moves e2e4 e7e5 g1f3 g8f6", "go");
+                    Assert.Equal(new[] { "readyok" }, sortie.Skip(1));
+                }
+            }
+            finally
+            {
+                fini = true;
+                utilisateur.Join();
             }
         }
     }
