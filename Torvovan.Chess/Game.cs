@@ -93,10 +93,8 @@ namespace Torvovan.Chess
 			}
 			
 			MonWriter ficSortie = new MonWriter(_fileName);
-			int offDebut2 = ficSortie.CurrentPos;
 			if (bExist)
 				CopieFichier(ficEntree , ficSortie , _offset);
-			offDebut2 = ficSortie.CurrentPos;
 
 			//J'ecris ma partie
 			WriteGame(ficSortie);

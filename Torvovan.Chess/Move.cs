@@ -203,9 +203,9 @@ namespace Torvovan.Chess
 					buffer.Append(CharCol(nArriveeCol));
 					buffer.Append(CharLig(nArriveeLig));
 				}
-				else if (m_roque == 1)
+				else if (m_roque == Constantes.PETIT_ROQUE)
 					buffer.Append("O-O");
-				else if (m_roque == 2)
+				else if (m_roque == Constantes.GRAND_ROQUE)
 					buffer.Append("O-O-O");
 			}
 			else if (eType != TypePiece.Pion)
@@ -617,14 +617,14 @@ namespace Torvovan.Chess
 		/// </summary>
 		protected Move GetDernier()
 		{
-			Move pations = m_pResult.Move;
-			if (pations == null) return this;
-			if (pations.Suivant == null) return pations.GetDernier();
+			Move pCoup = m_pResult.Move;
+			if (pCoup == null) return this;
+			if (pCoup.Suivant == null) return pCoup.GetDernier();
             
-			Move pAlt = pations.Resultante.Move;
-			if (pAlt != null) return pations.GetDernier();
+			Move pAlt = pCoup.Resultante.Move;
+			if (pAlt != null) return pCoup.GetDernier();
 
-			return pations.GetDerniereAlternative().GetDernier();
+			return pCoup.GetDerniereAlternative().GetDernier();
 		}
 
 		/// <summary>

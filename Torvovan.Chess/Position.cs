@@ -192,7 +192,7 @@ namespace Torvovan.Chess
           case '6':
           case '7':
           case '8':
-            for (i = 0; i < (int)(cSrch - '0'); i++)
+            for (i = 0; i < cSrch - '0'; i++)
             {
               m_ech[CaseSuivante(ref lig, ref col)].Vider();
             }
@@ -281,7 +281,7 @@ namespace Torvovan.Chess
       {
         if (FEN[pos + 1] >= '1' && FEN[pos + 1] <= '8')
         {
-          this.m_ep = GetCase((int)(cSrch - 'a'), (int)(FEN[pos + 1] - '1'));
+          this.m_ep = GetCase(cSrch - 'a', FEN[pos + 1] - '1');
           pos += 3;
         }
         else
@@ -301,7 +301,7 @@ namespace Torvovan.Chess
         // The full-move number is read until the first non-digit. If it is missing, NumCoup stays
         // 0 and then becomes -1 when White is to move.
         if (cSrch < '0' || cSrch > '9') { break; }
-        this.m_nNumCoup = 10*this.m_nNumCoup + ((int)((int)cSrch - '0'));
+        this.m_nNumCoup = 10*this.m_nNumCoup + (cSrch - '0');
       }
       
       // FEN gives the number of the move about to be played. When White is to move, that move has
@@ -766,25 +766,25 @@ namespace Torvovan.Chess
         // a capture:
         if (sLabel[1] == 'x')
         {
-          col = (int)(sLabel[2] - 'a'); lig = (int)(sLabel[3] - '1'); offset = 4;
+          col = sLabel[2] - 'a'; lig = sLabel[3] - '1'; offset = 4;
           // For a capture, the start is on the named file one line behind the arrival square from
           // the mover's side. For example, White "exd5" gives start 4 + 8*3 = 28, which is e4.
-          if (m_trait == CouleurPiece.Blanc) { nDepart = GetCase((int)(sLabel[0] - 'a'), lig - 1); }
-          else { nDepart = GetCase((int)(sLabel[0] - 'a'), lig + 1); }
+          if (m_trait == CouleurPiece.Blanc) { nDepart = GetCase(sLabel[0] - 'a', lig - 1); }
+          else { nDepart = GetCase(sLabel[0] - 'a', lig + 1); }
           nArrivee = GetCase(col, lig);
         }
         // not a capture:
         else if (sLabel[1] >= 'a' && sLabel[1] <= 'h')
         {
-          col = (int)(sLabel[1] - 'a'); lig = (int)(sLabel[2] - '1'); offset = 3;
-          if (m_trait == CouleurPiece.Blanc) { nDepart = GetCase((int)(sLabel[0] - 'a'), lig - 1); }
-          else { nDepart = GetCase((int)(sLabel[0] - 'a'), lig + 1); }
+          col = sLabel[1] - 'a'; lig = sLabel[2] - '1'; offset = 3;
+          if (m_trait == CouleurPiece.Blanc) { nDepart = GetCase(sLabel[0] - 'a', lig - 1); }
+          else { nDepart = GetCase(sLabel[0] - 'a', lig + 1); }
           nArrivee = GetCase(col, lig);
         }
         // advance 2 squares
         else
         {
-          col = (int)(sLabel[0] - 'a'); lig = (int)(sLabel[1] - '1'); offset = 2;
+          col = sLabel[0] - 'a'; lig = sLabel[1] - '1'; offset = 2;
           if (m_trait == CouleurPiece.Blanc)
           {
             // A pawn reaching line 3 (4th rank) starts from line 1 when the square just behind it
@@ -1146,7 +1146,7 @@ namespace Torvovan.Chess
             }
             else if (nVides > 0)
             {
-              builFEN.Append((char)(((int)'0') + nVides));
+              builFEN.Append((char)('0' + nVides));
               nVides = 0;
             }
 
@@ -1158,7 +1158,7 @@ namespace Torvovan.Chess
           }
           if (nVides > 0)
           {
-            builFEN.Append((char)(((int)'0') + nVides));
+            builFEN.Append((char)('0' + nVides));
             nVides = 0;
           }
           if (lig > 0) builFEN.Append('/');
@@ -1179,8 +1179,8 @@ namespace Torvovan.Chess
         
         if (m_ep != PAS_EP)
         {
-          builFEN.Append((char)((int)'a' + GetCol(m_ep)));
-          builFEN.Append((char)((int)'1' + GetLig(m_ep)));
+          builFEN.Append((char)('a' + GetCol(m_ep)));
+          builFEN.Append((char)('1' + GetLig(m_ep)));
         }
         else { builFEN.Append('-'); }
         builFEN.Append(' ');
@@ -1251,13 +1251,13 @@ namespace Torvovan.Chess
         {
           m_ech[5] = m_ech[7];
           m_ech[7].Vider();
-          m_pCoupPrec.Roque = 1;
+          m_pCoupPrec.Roque = Constantes.PETIT_ROQUE;
         }
         else if (depart == 4 && arrivee == 2) //long roque
         {
           m_ech[3] = m_ech[0];
           m_ech[0].Vider();
-          m_pCoupPrec.Roque = 2;
+          m_pCoupPrec.Roque = Constantes.GRAND_ROQUE;
         }
       }
       else if (m_ech[depart].Est(TypePiece.Roi, CouleurPiece.Noir)) //maybe roque (black)
@@ -1266,13 +1266,13 @@ namespace Torvovan.Chess
         {
           m_ech[61] = m_ech[63];
           m_ech[63].Vider();
-          m_pCoupPrec.Roque = 1;
+          m_pCoupPrec.Roque = Constantes.PETIT_ROQUE;
         }
         else if (depart == 60 && arrivee == 58) //long roque
         {
           m_ech[59] = m_ech[56];
           m_ech[56].Vider();
-          m_pCoupPrec.Roque = 2;
+          m_pCoupPrec.Roque = Constantes.GRAND_ROQUE;
         }
       }
       else if (m_ech[depart].Est(TypePiece.Pion, CouleurPiece.Blanc) &&
