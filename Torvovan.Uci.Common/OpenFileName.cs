@@ -146,8 +146,7 @@ namespace Torvovan.Uci.Common
         {
             get
             {
-                string s = Marshal.PtrToStringUni(_lpstrFile);
-                return s;
+                return Marshal.PtrToStringUni(_lpstrFile);
             }
         }
 

@@ -311,14 +311,14 @@ namespace Torvovan.Uci.Common
                 {
                     // Long algebraic squares map to 0-based column and line, e.g. "e2" gives
                     // column 4, line 1.
-                    int ID = move[0] - 'a';
-                    int IL = move[1] - '1';
-                    int AD = move[2] - 'a';
-                    int AL = move[3] - '1';
+                    int startCol = move[0] - 'a';
+                    int startLine = move[1] - '1';
+                    int destCol = move[2] - 'a';
+                    int destLine = move[3] - '1';
                     TypePiece p = move.Length == 4 ? TypePiece.Vide : Piece.Parse(move[4]);
                     // Moves are played in order on _currentPos, so each one is checked against the
                     // position left by the previous one.
-                    Position currentPos = _currentPos.Joue(Position.GetCase(ID, IL), Position.GetCase(AD, AL), null, p);
+                    Position currentPos = _currentPos.Joue(Position.GetCase(startCol, startLine), Position.GetCase(destCol, destLine), null, p);
                     if (currentPos == null)
                         throw new Exception("Invalid move : " + move);
                     result[pos] = currentPos.PrecMove;
