@@ -10,7 +10,7 @@ namespace Torvovan.Uci.Diamond
     public class DiamondDriver : UciEngine
     {
         private bool _newGame;
-        private string _NovagName = "Diamond";
+        private string _novagName = "Diamond";
         private ICommunicationChannel _driver;
         private string _portName = "COM1";
         private bool _ackNewGame = true;
@@ -60,8 +60,8 @@ namespace Torvovan.Uci.Diamond
 
         public virtual string NovagName
         {
-            get { return _NovagName; }
-            set { _NovagName = value; }
+            get { return _novagName; }
+            set { _novagName = value; }
         }
 
         public bool AckNewGame
@@ -365,9 +365,9 @@ namespace Torvovan.Uci.Diamond
                 {
                     returnScore = -returnScore;
                 }
-                int returnStartColumn = FindNonSpace(s, 17);
-                int colon = s.IndexOf(':', returnStartColumn);
-                int hh = IntVal(s, returnStartColumn, 2);
+                int timeStart = FindNonSpace(s, 17);
+                int colon = s.IndexOf(':', timeStart);
+                int hh = IntVal(s, timeStart, 2);
                 int mm = IntVal(s, colon + 1, 2);
                 int ss = IntVal(s, colon + 4, 2);
                 // Time is read as hh:mm:ss or h:mm:ss, minutes and seconds after the first ':',

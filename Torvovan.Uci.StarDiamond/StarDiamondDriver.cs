@@ -27,7 +27,7 @@ namespace Torvovan.Uci.StarDiamond
         static int IntVal(char c)
         {
             // Assumes c is a digit; any other character yields a value outside 0 to 9.
-            return (int)c - (int)'0';
+            return c - '0';
         }
 
         /// <summary>
@@ -200,14 +200,14 @@ namespace Torvovan.Uci.StarDiamond
 
                 // Converts file letter and rank digit to zero-based indexes, so "e2" gives column
                 // 4, line 1.
-                int startCol = (int)s[i++]-97;
-                int startLine= (int)s[i++]-49;
+                int startCol = s[i++] - 'a';
+                int startLine = s[i++] - '1';
                 // Skips the separator between the two squares.
                 i += 1;
-                int destCol = (int)s[i++] - 97;
-                int destLine = (int)s[i++] - 49;
+                int destCol = s[i++] - 'a';
+                int destLine = s[i++] - '1';
 
-                TypePiece promotion = 0;
+                TypePiece promotion = TypePiece.Vide;
                 // A '/' after the destination square marks a promotion, and the piece letter
                 // follows it.
                 if ((i < s.Length) && (s[i++] == '/'))
@@ -255,11 +255,11 @@ namespace Torvovan.Uci.StarDiamond
                 StringBuilder move = new StringBuilder();
                 move.Append("M ");
                 // Zero-based coordinates become algebraic text, so (4,1)->(4,3) gives "M e2e4".
-                move.Append((char)(97 + startCol));
-                move.Append((char)(49 + startLine));
-                move.Append((char)(97 + destCol));
-                move.Append((char)(49 + destLine));
-                if (promotion != 0)
+                move.Append((char)('a' + startCol));
+                move.Append((char)('1' + startLine));
+                move.Append((char)('a' + destCol));
+                move.Append((char)('1' + destLine));
+                if (promotion != TypePiece.Vide)
                 {
                     move.Append('/');
                     move.Append(char.ToUpper(Piece.ToChar(promotion)));
@@ -294,7 +294,7 @@ namespace Torvovan.Uci.StarDiamond
 
                 // Read score
                 int scoreVal = 0;
-                ScoreType scoreType = 0;
+                ScoreType scoreType = ScoreType.None;
 
                 /*	KQPPPPPR/2N5/1rP1kn1P/R7/4P3/4BN2/pp4pp/8 W - -
                     (d6h2) B* 0.08 0:00:00 5 (265) 18...Qg2+   19...Rb3+   20...e5 */
@@ -416,8 +416,8 @@ namespace Torvovan.Uci.StarDiamond
                     StringBuilder setupcmd = new StringBuilder();
                     setupcmd.Append('p');
                     setupcmd.Append('c');
-                    CouleurPiece c = 0;
-                    bool blackMove = true;
+                    CouleurPiece c = CouleurPiece.Blanc;
+                    bool firstBlack = true;
                     // Two passes, white pieces first and then black; the 'b' marker is emitted
                     // once before the first black piece.
                     for (int j = 0; j < 2; j++)
@@ -426,16 +426,16 @@ namespace Torvovan.Uci.StarDiamond
                         {
                             for (int y = 7; y >= 0; y--)
                             {
-                                Piece og = _currentPos.GetPiece(x, y);
+                                Piece piece = _currentPos.GetPiece(x, y);
 
-                                if ((!og.Vide) && (og.Couleur == c))
+                                if ((!piece.Vide) && (piece.Couleur == c))
                                 {
-                                    if (blackMove && (og.Couleur == CouleurPiece.Noir))
+                                    if (firstBlack && (piece.Couleur == CouleurPiece.Noir))
                                     {
                                         setupcmd.Append('b');
-                                        blackMove = false;
+                                        firstBlack = false;
                                     }
-                                    switch (og.Type)
+                                    switch (piece.Type)
                                     {
                                         case TypePiece.Pion:
                                             setupcmd.Append('p');
@@ -456,8 +456,8 @@ namespace Torvovan.Uci.StarDiamond
                                             setupcmd.Append('k');
                                             break;
                                     }
-                                    setupcmd.Append((char)(97 + x));
-                                    setupcmd.Append((char)(49 + y));
+                                    setupcmd.Append((char)('a' + x));
+                                    setupcmd.Append((char)('1' + y));
                                 }
                             }
                         }
