@@ -646,14 +646,14 @@ namespace Torvovan.Chess
     {
       if (nDepart < 0 || nDepart > 63 || nArrivee < 0 || nArrivee > 63) { return null; }
 
-      bool bCoin;
+      bool bPromo;
 
       // The Verifie result is reused when the squares match the last check. This is only valid if
       // the board has not changed since then; Reset and the move-making constructor set the cached
       // squares to PAS_EP, which forces a fresh check.
       if (nDepart != m_nCacheDepart || nArrivee != m_nCacheArrivee)
       {
-        this.Verifie(nDepart, nArrivee, out bCoin);
+        this.Verifie(nDepart, nArrivee, out bPromo);
       }
       if (!m_bCacheOK) { return null; }
 
@@ -1231,7 +1231,7 @@ namespace Torvovan.Chess
       m_pCoupPrec = new Move(pOrig, this, depart, arrivee, m_nNumCoup);
 
       Piece n = m_ech[arrivee];
-      int others;
+      int nCasePrise;
       if (!n.Vide)   //normal capture
       {
         m_pCoupPrec.SetPrise(n, PAS_EP);
@@ -1241,9 +1241,9 @@ namespace Torvovan.Chess
       {
         // The captured pawn stands on the arrival column and the start line, not on the square
         // stored in EP; it is recorded from there and that square is emptied.
-        others = GetCase(GetCol(arrivee), GetLig(depart));
-        m_pCoupPrec.SetPrise(m_ech[others], others);
-        m_ech[others].Vider();
+        nCasePrise = GetCase(GetCol(arrivee), GetLig(depart));
+        m_pCoupPrec.SetPrise(m_ech[nCasePrise], nCasePrise);
+        m_ech[nCasePrise].Vider();
       }
       else if (m_ech[depart].Est(TypePiece.Roi, CouleurPiece.Blanc)) //maybe roque (white)
       {
